@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using UsbHid.USB.Classes;
 using UsbHid.USB.Structures;
+using RALNERIA.User_Code;
 
 public static class USB
 {
