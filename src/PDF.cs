@@ -7,6 +7,8 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System.Windows;
 using Image = iTextSharp.text.Image;
+using RALNERIA.User_Code;
+using RALNERIA.Compact;
 
 public class PDF
 {

@@ -14,6 +14,8 @@ using RALNERIA.UserControls.Controls;
 using System.Drawing.Printing;
 using RALNERIA.UserControls.File;
 using RALNERIA.UserControls.Visualization;
+using RALNERIA.User_Code;
+using RALNERIA.Compact;
 
 namespace RALNERIA
 {

@@ -1,6 +1,7 @@
 namespace RALNERIA.Compact
 {
     using OxyPlot.Wpf;
+    using RALNERIA.User_Code;
     using System;
     using System.Windows;
     using OxyPlot;

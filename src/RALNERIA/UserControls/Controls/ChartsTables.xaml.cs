@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using OxyPlot.Wpf;
 using OxyPlot;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Controls
 {

@@ -18,6 +18,8 @@ using System.Management;
 using System.Timers;
 
 using RALNERIA.App_Code;
+using RALNERIA.User_Code;
+using RALNERIA.Compact;
 namespace RALNERIA.UserControls.Controls
 {
     public partial class RealTime : TabItem
@@ -440,11 +442,11 @@ namespace RALNERIA.UserControls.Controls
             {
                 try
                 {
-                    // Polling sends the Insert command only while the device is connected, and a
+                    // Polling sends the display request only while the device is connected, and a
                     // failed send does not stop the timer. Only an exception does.
                     if (USB.IsConnect(device))
                     {                           
-                        USB.SendCommand(device, USB.USBCommands.Insert);
+                        USB.SendCommand(device, USB.USBCommands.Cmd_Get_Display);
                     }
                 }
                 catch (Exception ex)
@@ -703,7 +705,7 @@ namespace RALNERIA.UserControls.Controls
                 else if(usb != null && USB.IsConnect(usb))
                 {
                     timer.Stop();
-                    USB.SendCommand(usb, USB.USBCommands.Insert);
+                    USB.SendCommand(usb, USB.USBCommands.Cmd_Get_Display);
                     timer.Start();
                 }
             }

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using WCL_ListBox;
 using System.Windows.Input;
 using System.Windows.Threading;
+using RALNERIA.User_Code;
 
 
 

@@ -10,6 +10,8 @@ using System.Windows.Controls.Primitives;
 using System.Threading;
 using System.Windows.Threading;
 using System.Windows.Input;
+using CalendarButton = RALNERIA.UserControls.Controls.CalendarButton;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Tools
 {
@@ -302,11 +304,11 @@ namespace RALNERIA.UserControls.Tools
                     }
                     else if (command == USB.USBCommands.Cmd_Get_SSD_Info)
                     {
-                        // The USB reply is four digits of free KB, a separator, then four digits
-                        // of total KB. For "0512 2048" the used bar is 200 * 1536 / 2048 = 150
-                        // pixels. A total of 0 throws, and the catch closes the dialog.
-                        freeSpace = Convert.ToInt32(message.Substring(0, 4));
-                        totalSpace = Convert.ToInt32(message.Substring(5, 4));
+                        // The USB reply is free KB and total KB around a ':'. For "512:2048" the
+                        // used bar is 200 * 1536 / 2048 = 150 pixels. A total of 0 throws, and the
+                        // catch closes the dialog.
+                        freeSpace = Convert.ToInt32(message.Split(':')[0]);
+                        totalSpace = Convert.ToInt32(message.Split(':')[1]);
                         GridSpace.ToolTip = "Free space - " + freeSpace + "KB\r\nTotal space - " + totalSpace + "KB\r\nCampaign required space - 0KB";
                         OccupedSpace.Width = 200 * (totalSpace - freeSpace) / totalSpace;
                         USB.SendCommand(device, USB.USBCommands.Cmd_Get_EPPROM, USB.USBEPPROM.EPPROM_PRec_State);
@@ -825,8 +827,9 @@ namespace RALNERIA.UserControls.Tools
                 case 0: sampleInterval = 60; break;
                 case 1: sampleInterval = 300; break;
                 case 2: sampleInterval = 600; break;
-                case 3: sampleInterval = 3600; break;
-                case 4: sampleInterval = 7200; break;
+                case 3: sampleInterval = 1800; break;
+                case 4: sampleInterval = 3600; break;
+                case 5: sampleInterval = 7200; break;
                 default: sampleInterval = 60; break;
             }
             // Size is 16 bytes plus 6 bytes per sample, and Convert rounds the sample count. For

@@ -3,20 +3,14 @@ using System.IO.Ports;
 using System.Windows;
 using System.Windows.Media;
 using RALNERIA.App_Code.service;
-using RALNERIA.BussinesLogic;
-using RALNERIA.Resources;
 using System.Windows.Controls;
-using VectorGraphics.Elements;
-using VectorGraphics.StreamManager;
 using System.Collections.Generic;
-using AprobanteRegistratore;
 using RALNERIA.UserControls.Controls;
-using RPiDevice = AprobanteRegistratore.RPiDevice;
 using Path = System.IO.Path;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using UsbResource;
 using UsbHid;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Tools
 {
@@ -245,7 +239,7 @@ namespace RALNERIA.UserControls.Tools
                 }
 
                 //hid sk
-                USB.Scanning(0x15BA, 0x701C);
+                USB.Scanning(Configuration.VID, Configuration.PID);
 
             }
             catch (Exception ex)

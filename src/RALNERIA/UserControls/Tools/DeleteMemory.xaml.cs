@@ -9,6 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Threading;
 using RALNERIA.App_Code.service;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Tools
 {

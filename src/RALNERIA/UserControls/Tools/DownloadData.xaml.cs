@@ -8,6 +8,8 @@ using Microsoft.Win32;
 using RALNERIA.App_Code;
 using RALNERIA.App_Code.service;
 using System.IO;
+using RALNERIA.User_Code;
+using RALNERIA.App_Code.data;
 
 namespace RALNERIA.UserControls.Tools
 {

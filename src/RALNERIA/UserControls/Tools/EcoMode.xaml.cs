@@ -5,10 +5,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using RALNERIA.UserControls.Helper;
 using System.Windows.Controls.Primitives;
 using System.Security.Cryptography;
 using RALNERIA.App_Code.service;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Tools
 {

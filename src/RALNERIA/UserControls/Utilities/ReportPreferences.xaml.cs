@@ -5,6 +5,7 @@ using System.Windows.Media.Imaging;
 
 using Microsoft.Win32;
 using RALNERIA;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Utilities
 {
@@ -39,7 +40,7 @@ namespace RALNERIA.UserControls.Utilities
                     bm.EndInit();
 
                     // Scaled to fit within 200x200; the Image is then sized to the scaled pixels.
-                    bm = Utilities.Utility.ScalesImage(bm, 200, 200);
+                    bm = Utility.ScalesImage(bm, 200, 200);
 
                     imReport.Source = bm;
                     imReport.Height = bm.PixelHeight;

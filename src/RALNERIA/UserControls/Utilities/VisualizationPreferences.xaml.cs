@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using OxyPlot;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Utilities
 {

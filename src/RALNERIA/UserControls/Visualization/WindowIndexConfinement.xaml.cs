@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using RALNERIA.UserControls.Controls;
+using RALNERIA.User_Code;
 
 namespace RALNERIA.UserControls.Visualization
 {
@@ -138,7 +139,7 @@ namespace RALNERIA.UserControls.Visualization
             timer.Start();
 
             // Remove icon from window bar
-            IconRemover iconRemover = new IconRemover(minimizeButton: true, maximizeButton: true, minimizeButtonEnabled: true, maximizeButtonEnabled: false, closeButtonEnabled: false);
+            IconRemover iconRemover = new IconRemover(true, true, true, false, false);
             SourceInitialized += iconRemover.OnSourceInitialized;
 
             Owner = Application.Current.MainWindow;
