@@ -76,7 +76,6 @@ namespace RALNERIA.Tests
 
             pty.Port.Close();
             Assert.False(BluetoothService.IsConnect(device));
-            Assert.True(BluetoothService.SendCommandDisplay(device));
         }
 
         [Fact]

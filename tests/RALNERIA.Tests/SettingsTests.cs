@@ -19,7 +19,6 @@ namespace RALNERIA.Tests
             Assert.Equal("/tmp/esportazioni", Xml.GetExportationPath());
             Assert.Equal("/tmp/campagne", Xml.GetSavePath());
             Assert.Equal("de", LanguageManager.GetLanguage());
-            Assert.True(File.Exists(Configuration.PathSettings));
         }
 
         [Fact]

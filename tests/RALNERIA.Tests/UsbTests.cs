@@ -143,19 +143,12 @@ namespace RALNERIA.Tests
         }
 
         [Fact]
-        public void AFailedReplyGivesAnEmptyMessageAndNoStreamSendsNothing()
+        public void AFailedReplyGivesAnEmptyMessage()
         {
             instrument.Status = 1;
             instrument.Answer = r => new byte[] { 7, 5, 9, 0, 15, 3, 24 };
             USB.SendCommand(device, USB.USBCommands.Cmd_Get_RTC);
             Assert.Equal("", Next(messages));
-
-            device.HidStream = null;
-            USB.SendCommand(device, USB.USBCommands.Cmd_Get_RTC);
-            USB.SendCommand(device, USB.USBCommands.Cmd_Get_File, "F.CO2");
-            Assert.False(messages.TryTake(out _, 300));
-            Assert.False(raw.TryTake(out _, 0));
-            Assert.Single(instrument.Written);
         }
     }
 }

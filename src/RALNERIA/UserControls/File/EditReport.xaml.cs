@@ -17,6 +17,7 @@ namespace RALNERIA.UserControls.File
     {
         private Grid container;
         private ObservableCollection<FileCO2.CampaignInfo> campaigns = new ObservableCollection<FileCO2.CampaignInfo>();
+        private bool filling;
 
         public EditReport(Grid container)
         {
@@ -75,17 +76,19 @@ namespace RALNERIA.UserControls.File
             spCampaign.IsEnabled = campaign != null;
             if (campaign == null)
                 return;
+            filling = true;
             tbOperator.Text = campaign.Operator;
             tbPlace.Text = campaign.Place;
             tbComment.Text = campaign.Comment;
             cbConfinementIndex.IsChecked = campaign.ConfinementIndex;
             imCampaign.Source = campaign.Image;
+            filling = false;
         }
 
         private void Campaign_Changed(object sender, RoutedEventArgs e)
         {
             FileCO2.CampaignInfo campaign = lbCampaigns.SelectedItem as FileCO2.CampaignInfo;
-            if (campaign == null)
+            if (campaign == null || filling)
                 return;
             campaign.Operator = tbOperator.Text;
             campaign.Place = tbPlace.Text;
