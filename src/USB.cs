@@ -16,10 +16,14 @@ public static class USB
     /// </summary>
     public class USBDevice
     {
-        #region Fields (2)
+        #region Fields (3)
 
         private HidDevice hidDevice;
         private HidStream hidStream;
+        /// <summary>
+        /// Replies that one command's worker read for another command of this device.
+        /// </summary>
+        internal readonly List<byte[]> Replies = new List<byte[]>();
 
         #endregion Fields
 
@@ -130,7 +134,22 @@ public static class USB
 
     #region Methods (15)
 
-    // Private Methods (3) 
+    // Private Methods (4) 
+
+    /// <summary>
+    /// Returns the next reply with this command code. A reply to another command is kept for that
+    /// command's worker instead of being dropped.
+    /// </summary>
+    private static byte[] Read(USBDevice device, byte code)
+    {
+        while (true)
+            lock (device.Replies)
+            {
+                byte[] reply = device.Replies.Find(r => r[2] == code) ?? device.HidStream.Read();
+                if (reply[2] == code) { device.Replies.Remove(reply); return reply; }
+                device.Replies.Add(reply);
+            }
+    }
 
     private static string AddZero(int val)
     {
@@ -234,12 +253,12 @@ public static class USB
                   {
                     try
                     {
-                      // Reports whose byte 2 is not this command's code are read and dropped. The
-                      // loop runs until a matching reply arrives, so the worker blocks while none
-                      // comes.
+                      // Reports whose byte 2 is not this command's code are kept for their own
+                      // command's worker. The loop runs until a matching reply arrives, so the
+                      // worker blocks while none comes.
                       do //check for command code
                       {
-                        ReceivedUSBArray = _device.HidStream.Read();
+                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                       } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -278,7 +297,7 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                       } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -305,7 +324,7 @@ public static class USB
                     {
                       do //check for command code
                         {
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                         } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -341,7 +360,7 @@ public static class USB
                       //Check whether the command execution has started.
                       do
                       {
-                        ReceivedUSBArray = _device.HidStream.Read();
+                        ReceivedUSBArray = Read(_device, (byte)InitFileList);
                       } while (ReceivedUSBArray[2] != (byte)InitFileList);
                     }
                     catch { }
@@ -354,20 +373,22 @@ public static class USB
                       do
                       {
                         //1.Sending instruction to read the next file from the list
-                        _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                        try { _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length); }
+                        catch { break; }
+                        ReceivedUSBArray = null;
                         try
                         {
                           //Waiting for the result of the operation
                           do
                           {
-                            ReceivedUSBArray = _device.HidStream.Read();
+                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                           } while (ReceivedUSBArray[2] != (byte)_CMD);
                         }
                         catch { }
                         //Consider the args string of this result
                         if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00)
                         {
-                          for (int i = 0; i < ReceivedUSBArray.Length; i++)
+                          for (int i = 0; 4 + i < ReceivedUSBArray.Length; i++)
                           {
                             if (ReceivedUSBArray[4 + i] == 0x00)
                               break;
@@ -383,8 +404,8 @@ public static class USB
                         }
                         else //Don't expect the answer or the answer is erroneous
                         {
-                          // An error reply stops the listing, and the entries collected so far are
-                          // still delivered.
+                          // An error or missing reply, like a failed write, stops the listing, and
+                          // the entries collected so far are still delivered.
                           break;
                         }
                         //while the string from the next file is not the last in the list
@@ -415,7 +436,7 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                       } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -441,7 +462,7 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                       } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -467,7 +488,7 @@ public static class USB
                     {
                       do //check for command code
                         {
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                         } while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -492,7 +513,7 @@ public static class USB
                     try
                     {
                       do //check for command code
-                          ReceivedUSBArray = _device.HidStream.Read();
+                          ReceivedUSBArray = Read(_device, (byte)_CMD);
                       while (ReceivedUSBArray[2] != (byte)_CMD);
                     }
                     catch { }
@@ -557,7 +578,7 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = _device.HidStream.Read();
+                                    ReceivedUSBArray = Read(_device, 0x32);
                                 } while (ReceivedUSBArray[2] != 0x32); //0x32 - Command: Cmd_Erase_EPPROM_Page;
                             }
                             catch { }
@@ -594,7 +615,7 @@ public static class USB
                         {
                           do //check for command code
                           {
-                            ReceivedUSBArray = _device.HidStream.Read();
+                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                           } while (ReceivedUSBArray[2] != (byte)_CMD); //0x51 - Command: (Cmd_Delete_File)
                         }
                         catch { }
@@ -629,7 +650,7 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = _device.HidStream.Read();
+                                    ReceivedUSBArray = Read(_device, 0x54);
                                 } while (ReceivedUSBArray[2] != 0x54);//0x54 - Command: Cmd_Get_FileSize;
                             }
                             catch { }
@@ -687,11 +708,12 @@ public static class USB
                                         isErrorCDM = true;
                                         break;
                                     }
+                                    ReceivedUSBArray = null;
                                     try
                                     {
                                         do //check for command code
                                         {
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, 0x55);
                                         } while (ReceivedUSBArray[2] != 0x55);//0x55 - Command: Get File Page...
                                     }
                                     catch { }
@@ -710,8 +732,8 @@ public static class USB
                                     }
                                     else//Не случилась команда или ответ с ошибкой
                                     {
-                                        // An error reply ends the loop, but the pages gathered so
-                                        // far are still delivered. The handler can then get fewer
+                                        // An error or missing reply ends the loop, but the pages
+                                        // gathered so far are still delivered. The handler can then get fewer
                                         // bytes than the reported size.
                                         break;
                                     }
@@ -809,7 +831,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
@@ -843,7 +865,7 @@ public static class USB
                         {
                           do //check for command code
                           {
-                            ReceivedUSBArray = _device.HidStream.Read();
+                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                           } while (ReceivedUSBArray[2] != (byte)_CMD);
                         }
                         catch { }
@@ -916,7 +938,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
 
                                 }
@@ -951,7 +973,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -983,7 +1005,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1015,7 +1037,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1055,7 +1077,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1092,7 +1114,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1130,7 +1152,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1168,7 +1190,7 @@ public static class USB
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = _device.HidStream.Read();
+                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
                                     while (ReceivedUSBArray[2] != (byte)_CMD);
                                 }
                                 catch { }
@@ -1248,7 +1270,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1287,7 +1309,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1322,7 +1344,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1356,7 +1378,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1388,7 +1410,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
 
                                     }
@@ -1466,7 +1488,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1500,7 +1522,7 @@ public static class USB
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = _device.HidStream.Read();
+                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
                                         while (ReceivedUSBArray[2] != (byte)_CMD);
                                     }
                                     catch { }
@@ -1732,7 +1754,7 @@ public static class USB
                     {
                         // Blocks the caller until a reply with code 0x63 arrives.
                         do //check for command code
-                            ReceivedUSBArray = device.HidStream.Read();
+                            ReceivedUSBArray = Read(device, 0x63);
                         while (ReceivedUSBArray[2] != 0x63);
                     }
                     catch { }
@@ -1767,6 +1789,14 @@ public static class USB
                 }
                 catch
                 {
+                  // A failed request still closes the stream, as above.
+                  try
+                  {
+                    device.HidStream.SetFeature(closeBufferComunication, 0, closeBufferComunication.Length);
+                    device.HidStream.Close();
+                  }
+                  catch { }
+                  device.HidStream = null;
                   return "";
                 }
             }
@@ -1805,7 +1835,7 @@ public static class USB
             try
             {
               do //check for command code
-                ReceivedUSBArray = device.HidStream.Read();
+                ReceivedUSBArray = Read(device, 0x63);
               while (ReceivedUSBArray[2] != 0x63);
             }
             catch { }

@@ -7,7 +7,8 @@ namespace RALNERIA.Tests
 {
     /// <summary>
     /// Plays a RALNERIA32 on the other side of a HidStream: records each report written and
-    /// answers it with { report id, 1, command, status, data... }, the data given by Answer.
+    /// answers it with { report id, 1, command, status, data... }, the data given by Answer; a null
+    /// answer sends no reply, and an answer that throws makes the write fail.
     /// </summary>
     class FakeInstrument : HidStream
     {
@@ -29,6 +30,7 @@ namespace RALNERIA.Tests
             reply[2] = request[2];
             reply[3] = Status;
             byte[] data = Answer(request);
+            if (data == null) return;
             Array.Copy(data, 0, reply, 4, data.Length);
             replies.Add(reply);
         }

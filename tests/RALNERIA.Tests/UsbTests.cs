@@ -64,6 +64,38 @@ namespace RALNERIA.Tests
         }
 
         [Fact]
+        public void AListingOrDownloadThatLosesAReplyDeliversWhatWasRead()
+        {
+            string longName = new string('L', 60);
+            string[] entries = { "A.CO2", longName, null };
+            int n = 0;
+            instrument.Answer = r => r[2] == 0x53 && entries[n++] == null ? null : r[2] == 0x53 ? Ascii(entries[n - 1]) : new byte[0];
+            USB.SendCommand(device, USB.USBCommands.Cmd_Get_FileList);
+            Assert.Equal("A.CO2\n" + longName + "\n", Next(messages));
+
+            n = 0;
+            instrument.Answer = r => r[2] != 0x53 ? new byte[0] : n++ == 0 ? Ascii("A.CO2") : throw new System.IO.IOException();
+            USB.SendCommand(device, USB.USBCommands.Cmd_Get_FileList);
+            Assert.Equal("A.CO2\n", Next(messages));
+
+            int page = 0;
+            instrument.Answer = r => r[2] == 0x54 ? new byte[] { 150, 0, 0, 0 }
+                : page++ == 1 ? null : Enumerable.Range(0, r[4] * 6).Select(i => (byte)i).ToArray();
+            USB.SendCommand(device, USB.USBCommands.Cmd_Get_File, "F.CO2");
+            Assert.Equal(Enumerable.Range(0, 60).Select(i => (byte)i), Next(raw));
+        }
+
+        [Fact]
+        public void AReplyReadByAnotherCommandIsKeptForIt()
+        {
+            instrument.Answer = r => r[2] == 0x0C ? null : new byte[] { 0, 5, 1, 2, 2, 0, 4, 8 };
+            USB.SendCommand(device, USB.USBCommands.Cmd_Get_RTC);
+            System.Threading.Thread.Sleep(100);
+            USB.SendCommand(device, USB.USBCommands.Cmd_Get_SSD_Info);
+            Assert.Contains("512:2048", new[] { Next(messages), Next(messages) });
+        }
+
+        [Fact]
         public void DeletingMemoryListsTheFilesThenSendsTheNameWithItsLength()
         {
             string[] entries = { "A.CO2", "B.CO2", "DIREOF" };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
@@ -21,10 +22,11 @@ namespace RALNERIA.App_Code.service
         /// </summary>
         public static List<Device> CurrentDeviceList;
         /// <summary>
-        /// Keyed by Bluetooth address. It keeps the first Device seen for each address for the
-        /// whole session, and DataReceived raises its events with that object.
+        /// Keyed by Bluetooth address. It keeps the Device last listed for each address for the
+        /// whole session, and DataReceived raises its events with that object. Discovery writes it
+        /// while the serial threads read it.
         /// </summary>
-        static Dictionary<String, Device> SessionDeviceList;
+        static ConcurrentDictionary<String, Device> SessionDeviceList;
         static wclAPI api;
         static wclBluetoothDiscovery discoverer;
         static wclBluetoothRadio radio;
@@ -52,7 +54,7 @@ namespace RALNERIA.App_Code.service
             // merged into the lists.
             discoverer.OnDiscoveryComplete += Discoverer_OnDiscoveryComplete;
             CurrentDeviceList = new List<Device>();
-            SessionDeviceList = new Dictionary<string, Device>();
+            SessionDeviceList = new ConcurrentDictionary<string, Device>();
             api.Load(); 
             // GetSelectedRadio enumerates through discoverer, so it must run after discoverer is
             // created and after the library is loaded.
@@ -120,11 +122,12 @@ namespace RALNERIA.App_Code.service
                 device.BTHDevice = BTDevice;
                 DevicesBT.Add(device);
 
-                // Only the first Device for an address is stored. Later scans never replace it, so
-                // a port opened on that object stays reachable from DataReceived.
+                // The first Device for an address is stored here. A later scan replaces it only
+                // when it lists a new Device for the address below, so a port opened on the
+                // listed object stays reachable from DataReceived.
                 if (SessionDeviceList.Count == 0 || !SessionDeviceList.ContainsKey(e.Devices[i].Address))
                 {
-                        SessionDeviceList.Add(device.BTHDevice.Address, device);
+                        SessionDeviceList.TryAdd(device.BTHDevice.Address, device);
                 }
             }
             
@@ -142,7 +145,7 @@ namespace RALNERIA.App_Code.service
                     }
                 }
                 if (!isInList)
-                    if (CurrentDeviceList[i].BTHDevice != null && !CurrentDeviceList[i].BTHDevice.BTHSerialPort.IsOpen)
+                    if (CurrentDeviceList[i].BTHDevice != null && (CurrentDeviceList[i].BTHDevice.BTHSerialPort == null || !CurrentDeviceList[i].BTHDevice.BTHSerialPort.IsOpen))
                         CurrentDeviceList.RemoveAt(i);                
             }
             // Only addresses not already listed are appended. Existing Device objects, with their
@@ -159,7 +162,10 @@ namespace RALNERIA.App_Code.service
                     }
                 }
                 if (!isInList) 
+                {
                     CurrentDeviceList.Add(DevicesBT[i]);
+                    SessionDeviceList[DevicesBT[i].BTHDevice.Address] = DevicesBT[i];
+                }
             }
 
             OnDiscoveryComplete(CurrentDeviceList);
@@ -210,14 +216,15 @@ namespace RALNERIA.App_Code.service
                     device.BTHDevice.BTHSerialPort.StopBits = StopBits.One;
                     device.BTHDevice.BTHSerialPort.WriteTimeout = 6000;
                     device.BTHDevice.BTHSerialPort.ReadTimeout = 6000;
+                    // The handler is attached only when the SerialPort is first created, even if
+                    // it fails to open, so reopening through the other branch finds it and does
+                    // not add a second subscription.
+                    device.BTHDevice.BTHSerialPort.DataReceived += device.BTHDevice.DataReceived;
                     // Open errors are swallowed. The result is reported only through IsOpen, as
                     // OnConnect or OnConnectFail.
                     try { device.BTHDevice.BTHSerialPort.Open(); } catch { }
                     if (device.BTHDevice.BTHSerialPort.IsOpen)
                     {
-                        // The handler is attached only when the SerialPort is first created, so
-                        // reopening through the other branch does not add a second subscription.
-                        device.BTHDevice.BTHSerialPort.DataReceived += device.BTHDevice.DataReceived;
                         if (OnConnect != null)
                         {
                             OnConnect(device);
@@ -271,10 +278,10 @@ namespace RALNERIA.App_Code.service
                     device.BTHDevice.BTHSerialPort.StopBits = StopBits.One;
                     device.BTHDevice.BTHSerialPort.WriteTimeout = 6000;
                     device.BTHDevice.BTHSerialPort.ReadTimeout = 6000;
+                    device.BTHDevice.BTHSerialPort.DataReceived += device.BTHDevice.DataReceived;
                     try { device.BTHDevice.BTHSerialPort.Open(); } catch { }
                     if (device.BTHDevice.BTHSerialPort.IsOpen)
                     {
-                        device.BTHDevice.BTHSerialPort.DataReceived += device.BTHDevice.DataReceived;
                         if (OnConnect != null)
                         {
                             OnConnect(device);
@@ -383,8 +390,7 @@ namespace RALNERIA.App_Code.service
         }
 
         /// <summary>
-        /// Returns false only when Write throws. With a missing or closed port nothing is sent, yet
-        /// true is returned.
+        /// Returns false when Write throws, or when a missing or closed port lets nothing be sent.
         /// </summary>
         public static bool SendCommand(Device device, string command)
         {
@@ -398,8 +404,9 @@ namespace RALNERIA.App_Code.service
                 {
                     return false;
                 }
+                return true;
             }
-            return true;
+            return false;
         }
 
         public static bool SendCommandFileList(Device d)
@@ -431,8 +438,9 @@ namespace RALNERIA.App_Code.service
         {
             // The length field counts the name plus the "^" terminator, capped at 11 and written
             // as three digits. For example, "ABC" gives length 4, so "004ABC^" follows the command
-            // prefix. A name of 11 or more characters is sent without "^", and the field stays
-            // "011".
+            // prefix. A name of 11 or more characters is cut to 11 and sent without "^", and the
+            // field stays "011".
+            friendlyName = friendlyName.Length > 11 ? friendlyName.Substring(0, 11) : friendlyName;
             int length = friendlyName.Length + 1;
             length = length > 11 ? 11 : length;
             string lengthText = length < 10 ? "00" : "0";
@@ -444,6 +452,7 @@ namespace RALNERIA.App_Code.service
         {
             // Same rule as the friendly name, but capped at 16. For example, "Test" is sent as
             // "005Test^".
+            campaignName = campaignName.Length > 16 ? campaignName.Substring(0, 16) : campaignName;
             int length = campaignName.Length + 1;
             length = length > 16 ? 16 : length;
             string lengthText = length < 10 ? "00" : "0";
@@ -829,9 +838,10 @@ namespace RALNERIA.App_Code.service
                 // caption are returned. Entries whose description lacks "Bluetooth" are skipped
                 // below.
                 ObjectQuery Port_Query = new ObjectQuery("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0 AND Caption LIKE '%(COM%'");
-                ManagementObjectSearcher Port_search = new ManagementObjectSearcher(GetConnection(), Port_Query);
+                using ManagementObjectSearcher Port_search = new ManagementObjectSearcher(GetConnection(), Port_Query);
+                using ManagementObjectCollection found = Port_search.Get();
                 
-                foreach (ManagementObject item in Port_search.Get())
+                foreach (ManagementObject item in found)
                 {
                     string Cap, PNPId;
                     string name, address;
