@@ -113,7 +113,7 @@ public static class FileCO2
                 if (((sizeHead == sizeTot) && createFooter) || ((sizeHead == 0) && createFooter))
                     CreateFooter(path);
             }
-            catch { }  // si problème, res reste à ChekResult.Problem
+            catch { reader.Close(); }  // si problème, res reste à ChekResult.Problem
         }
         else
             reader.Close();
@@ -141,15 +141,15 @@ public static class FileCO2
             int n = reader.Read(bytes, 0, 3);
             DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0);
 
-            string text = campaign.CampaignName;
-            string text2 = campaign.Operator;
-            string text3 = campaign.Place;
-            string text5 = campaign.Comment;
+            string text = campaign.CampaignName ?? "";
+            string text2 = campaign.Operator ?? "";
+            string text3 = campaign.Place ?? "";
+            string text5 = campaign.Comment ?? "";
 
             // Pads to exactly 16 characters, which is 32 bytes in UTF-16: "Test" becomes "Test^"
             // plus 11 'n'. Text of 16 characters or more is cut to the field size by the write
             // count. A '^' inside the text cuts it short when Correction reads it back. A null
-            // field throws here, outside the try.
+            // field is written as empty.
             if (text.Length < DimensionByteCampaignName / 2)
                 text = text + "^" + new string('n', DimensionByteCampaignName / 2 - (text.Length + 1));
 

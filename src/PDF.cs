@@ -290,9 +290,9 @@ public class PDF
 					ppc9.MinimumHeight = 20;
 					ppc9.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc9.VerticalAlignment = Element.ALIGN_MIDDLE;
-					// Index 0 and the Min/Max/Average calls below throw on a campaign with no
-					// measurements. The exception abandons the whole report and is only logged.
-					PdfPCell ppc10 = new PdfPCell(new Phrase("T (°" + allMeasurements[0].Unit + ")", fData2));
+					// A campaign with no measurements leaves the unit and the Min/Max/Average cells
+					// below empty.
+					PdfPCell ppc10 = new PdfPCell(new Phrase("T (°" + allMeasurements.Select(meas => meas.Unit).FirstOrDefault() + ")", fData2));
 					ppc10.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc10.VerticalAlignment = Element.ALIGN_MIDDLE;
 					// A "%" in the translated label becomes " (%)".
@@ -302,37 +302,37 @@ public class PDF
 					PdfPCell ppc12 = new PdfPCell(new Phrase("Min:", fData2));
 					ppc12.MinimumHeight = 20;
 					ppc12.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc13 = new PdfPCell(new Phrase(allMeasurements.Min(meas => meas.CO2).ToString("F0"), fData));
+					PdfPCell ppc13 = new PdfPCell(new Phrase(allMeasurements.Min(meas => (int?)meas.CO2)?.ToString("F0") ?? "", fData));
 					ppc13.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc13.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc14 = new PdfPCell(new Phrase(allMeasurements.Min(meas => meas.Temperature).ToString("F1"), fData));
+					PdfPCell ppc14 = new PdfPCell(new Phrase(allMeasurements.Min(meas => (double?)meas.Temperature)?.ToString("F1") ?? "", fData));
 					ppc14.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc14.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc15 = new PdfPCell(new Phrase(allMeasurements.Min(meas => meas.Humidity).ToString("F1"), fData));
+					PdfPCell ppc15 = new PdfPCell(new Phrase(allMeasurements.Min(meas => (double?)meas.Humidity)?.ToString("F1") ?? "", fData));
 					ppc15.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc15.VerticalAlignment = Element.ALIGN_MIDDLE;
 					PdfPCell ppc16 = new PdfPCell(new Phrase("Max:", fData2));
 					ppc16.MinimumHeight = 20;
 					ppc16.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc17 = new PdfPCell(new Phrase(allMeasurements.Max(meas => meas.CO2).ToString("F0"), fData));
+					PdfPCell ppc17 = new PdfPCell(new Phrase(allMeasurements.Max(meas => (int?)meas.CO2)?.ToString("F0") ?? "", fData));
 					ppc17.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc17.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc18 = new PdfPCell(new Phrase(allMeasurements.Max(meas => meas.Temperature).ToString("F1"), fData));
+					PdfPCell ppc18 = new PdfPCell(new Phrase(allMeasurements.Max(meas => (double?)meas.Temperature)?.ToString("F1") ?? "", fData));
 					ppc18.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc18.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc19 = new PdfPCell(new Phrase(allMeasurements.Max(meas => meas.Humidity).ToString("F1"), fData));
+					PdfPCell ppc19 = new PdfPCell(new Phrase(allMeasurements.Max(meas => (double?)meas.Humidity)?.ToString("F1") ?? "", fData));
 					ppc19.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc19.VerticalAlignment = Element.ALIGN_MIDDLE;
 					PdfPCell ppc20 = new PdfPCell(new Phrase(translations["Media"], fData2));
 					ppc20.MinimumHeight = 20;
 					ppc20.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc21 = new PdfPCell(new Phrase(allMeasurements.Average(meas => meas.CO2).ToString("F0"), fData));
+					PdfPCell ppc21 = new PdfPCell(new Phrase(allMeasurements.Average(meas => (int?)meas.CO2)?.ToString("F0") ?? "", fData));
 					ppc21.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc21.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc22 = new PdfPCell(new Phrase(allMeasurements.Average(meas => meas.Temperature).ToString("F1"), fData));
+					PdfPCell ppc22 = new PdfPCell(new Phrase(allMeasurements.Average(meas => (double?)meas.Temperature)?.ToString("F1") ?? "", fData));
 					ppc22.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc22.VerticalAlignment = Element.ALIGN_MIDDLE;
-					PdfPCell ppc23 = new PdfPCell(new Phrase(allMeasurements.Average(meas => meas.Humidity).ToString("F1"), fData));
+					PdfPCell ppc23 = new PdfPCell(new Phrase(allMeasurements.Average(meas => (double?)meas.Humidity)?.ToString("F1") ?? "", fData));
 					ppc23.HorizontalAlignment = Element.ALIGN_CENTER;
 					ppc23.VerticalAlignment = Element.ALIGN_MIDDLE;
 					pp3.AddCell(new PdfPCell());

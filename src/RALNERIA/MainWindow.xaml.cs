@@ -202,10 +202,11 @@ namespace RALNERIA
                     openFileDialog.InitialDirectory = Xml.GetSavePath();
                 if (openFileDialog.ShowDialog().Value == true)
                 {
-                    activeReportPath = openFileDialog.FileName;
-                    // Any check result other than WrongFile is accepted.
-                    if (FileCO2.CheckFile(activeReportPath, true) != FileCO2.ChekResult.WrongFile)
+                    // Any check result other than WrongFile is accepted. A rejected file leaves
+                    // the open campaign as it is.
+                    if (FileCO2.CheckFile(openFileDialog.FileName, true) != FileCO2.ChekResult.WrongFile)
                     {
+                        activeReportPath = openFileDialog.FileName;
                         // Removing the file name leaves the folder with its trailing separator.
                         // For example, "C:\data\room1.CO2" becomes "C:\data\", which is remembered
                         // for the next dialog.
@@ -280,6 +281,9 @@ namespace RALNERIA
                 if (saveFileDialog.ShowDialog(this).Value == true)
                 {
                     Xml.SetSavePath(saveFileDialog.FileName.Replace(saveFileDialog.SafeFileName, ""));
+                    // Saving onto the open file itself leaves it as it is.
+                    if (string.Equals(System.IO.Path.GetFullPath(saveFileDialog.FileName), System.IO.Path.GetFullPath(activeReportPath), StringComparison.OrdinalIgnoreCase))
+                        return;
                     // File.Copy without the overwrite flag throws if the target exists, so an
                     // existing file is deleted first.
                     if (File.Exists(saveFileDialog.FileName))
@@ -346,7 +350,7 @@ namespace RALNERIA
                     {
                         FileCO2.CampaignInfo ci = FileCO2.GetCampaignInfo(activeReportPath);
                         List<Measurement> Measurements = FileCO2.GetMeasurements(activeReportPath);
-                        if (p.Workbook.Worksheets.Count > 0)
+                        if (p.Workbook.Worksheets["Meas"] != null)
                             p.Workbook.Worksheets.Delete("Meas");
                         var ws = p.Workbook.Worksheets.Add("Meas");
                         // Layout: campaign details in rows 1-6, row 7 left blank, column headers

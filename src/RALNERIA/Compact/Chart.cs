@@ -280,9 +280,9 @@ public class Chart
             // Fixed crop of 300×150 pixels from (68, 3). The saved image must cover x up to 368
             // and y up to 153, or Clone throws. The default 1000×500 size does.
             Rectangle rectangle = new Rectangle(68, 3, 300, 150);
-            Bitmap img = Bitmap.FromFile(Configuration.PathTemporaryFile + plot.Series[0].Title + "1.png") as Bitmap;
-            Bitmap crop = img.Clone(rectangle, img.PixelFormat);
-            crop.Save(Configuration.PathTemporaryFile + plot.Series[0].Title + ".png");
+            using (Bitmap img = Bitmap.FromFile(Configuration.PathTemporaryFile + plot.Series[0].Title + "1.png") as Bitmap)
+            using (Bitmap crop = img.Clone(rectangle, img.PixelFormat))
+                crop.Save(Configuration.PathTemporaryFile + plot.Series[0].Title + ".png");
         }
         #endregion
     }
