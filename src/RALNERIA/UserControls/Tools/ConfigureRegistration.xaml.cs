@@ -27,7 +27,7 @@ namespace RALNERIA.UserControls.Tools
         /// row in Periods, and 0 for start or 1 for end.
         /// </summary>
         private MainWindow win;
-        private DispatcherTimer timer;
+        private DispatcherTimer timer, hourTimer;
         int freeSpace = 0, totalSpace = 1, eppromprecindex = 3;
         bool firstTime = true, enabled = true;
         int indexP = 0, partP = 0;
@@ -53,6 +53,8 @@ namespace RALNERIA.UserControls.Tools
             // subscription made below.
             this.Closed += (sender, e) =>
             {
+                if (timer != null) timer.Stop();
+                if (hourTimer != null) hourTimer.Stop();
                 BluetoothService.OnData -= new BluetoothService.BluetoothDataReceived(BluetoothService_onRicezioneDati);
                 BluetoothService.OnDisconnect -= new BluetoothService.BluetoothConnection(BluetoothService_OnDisconnect);
 
@@ -159,10 +161,12 @@ namespace RALNERIA.UserControls.Tools
             }
             this.cbDevice.ItemsSource = disps;
             // Choosing a device asks for its clock, which starts the reply chain: clock, space,
-            // then the two recording states. Stop is only enabled for the USB entry.
+            // then the two recording states. Stop is only enabled for the USB entry. Configure
+            // and Synchronize start enabled for each device until its states say otherwise.
             this.cbDevice.SelectionChanged += (sender, e) => {
                 if (cbDevice.SelectedValue != null)
                 {
+                    btConfigure.IsEnabled = btSynchronize.IsEnabled = enabled = true;
                     // The USB entry is recognised by its Address being "USB". Configure, Stop and
                     // Synchronize test for it the same way.
                     if (cbDevice.SelectedValue.ToString().Contains("USB"))
@@ -234,8 +238,8 @@ namespace RALNERIA.UserControls.Tools
         }
 
         /// <summary>
-        /// Rebuilds the list without the detached device. Entries with no Device are dropped too,
-        /// and that includes every Bluetooth entry. The list is collected in reverse order.
+        /// Rebuilds the list without the detached device. Bluetooth entries, which have no Device,
+        /// stay. The list is collected in reverse order.
         /// </summary>
         private void USB_Detached(USB.USBDevice device)
         {
@@ -249,7 +253,7 @@ namespace RALNERIA.UserControls.Tools
                         Instrument d = (Instrument)this.cbDevice.Items[i];
                         disps.Add(d);
                     }
-                    disps = disps.Where(disp => (disp.Device != null && disp.Device != device)).ToList();
+                    disps = disps.Where(disp => (disp.Device != device)).ToList();
                     this.cbDevice.ItemsSource = disps;
                     if (this.cbDevice.Items.Count == 0)
                     {
@@ -263,7 +267,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -288,11 +292,13 @@ namespace RALNERIA.UserControls.Tools
                         DateTime dt = new DateTime(year, month, day, hour, minute, second);
                         this.DeviceHour.Text = dt.ToString("yyyy/MM/dd HH:mm:ss");
                         this.SystemHour.Text = String.Format("{0:yyyy/MM/dd HH:mm:ss}", DateTime.Now);
-                        // This local shadows the field. Only the start-immediately timer is kept
-                        // in the field, and it is the one the disconnect handler stops. The shown
-                        // device time is moved on one second per tick from its own text, not read
-                        // again from the device.
-                        DispatcherTimer timer = new DispatcherTimer();
+                        // This local shadows the field. The start-immediately timer is kept in the
+                        // field, and it is the one the disconnect handler stops. The clock timer
+                        // is kept in hourTimer, so a later clock reply replaces it and closing
+                        // stops it. The shown device time is moved on one second per tick from its
+                        // own text, not read again from the device.
+                        if (hourTimer != null) hourTimer.Stop();
+                        DispatcherTimer timer = hourTimer = new DispatcherTimer();
                         timer.Interval = new TimeSpan(0, 0, 1);
                         timer.Tick += new EventHandler((c, d) =>
                         {
@@ -389,7 +395,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -442,7 +448,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -1258,6 +1264,7 @@ namespace RALNERIA.UserControls.Tools
                                 Instrument itemAdd = new Instrument();
                                 itemAdd.FriendlyName = "CA1510";
                                 itemAdd.Address = "USB";
+                                itemAdd.Device = USB.Device;
                                 disps.Add(itemAdd);
                             }
                             this.cbDevice.ItemsSource = disps;
@@ -1296,7 +1303,8 @@ namespace RALNERIA.UserControls.Tools
                         this.SystemHour.Text = String.Format("{0:yyyy/MM/dd HH:mm:ss}", DateTime.Now);
                         // Same pattern as the USB clock reply. This local timer is separate from
                         // the field.
-                        DispatcherTimer timer = new DispatcherTimer();
+                        if (hourTimer != null) hourTimer.Stop();
+                        DispatcherTimer timer = hourTimer = new DispatcherTimer();
                         timer.Interval = new TimeSpan(0, 0, 1);
                         timer.Tick += new EventHandler((c, e) =>
                         {
@@ -1325,15 +1333,15 @@ namespace RALNERIA.UserControls.Tools
                     else if (message.StartsWith("065059002000001"))
                     {
                         // The last character of this reply is the state. Any non-zero value
-                        // disables Configure and Synchronize.
+                        // disables Configure and Synchronize, and clears enabled as on USB.
                         message = message.Substring(message.Length - 1);
-                        if (Convert.ToInt32(message) != 0) { btConfigure.IsEnabled = btSynchronize.IsEnabled = false; }
+                        if (Convert.ToInt32(message) != 0) { btConfigure.IsEnabled = btSynchronize.IsEnabled = false; enabled = false; }
                         BluetoothService.SendCommandGetMRecState(d);
                     }
                     else if (message.StartsWith("065059002010001"))
                     {
                         message = message.Substring(message.Length - 1);
-                        if (Convert.ToInt32(message) != 0) { btConfigure.IsEnabled = btSynchronize.IsEnabled = false; }
+                        if (Convert.ToInt32(message) != 0) { btConfigure.IsEnabled = btSynchronize.IsEnabled = false; enabled = false; }
                     }
                 }
                 catch (Exception ex)
@@ -1374,9 +1382,13 @@ namespace RALNERIA.UserControls.Tools
                     // Rebuilds the current time so it carries whole seconds only.
                     BluetoothService.SendCommandSetDeviceHour(disp, new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second));
                     Thread.Sleep(500);
+                    this.DeviceHour.Text = SystemHour.Text;
+                    MessageBox.Show(this.FindResource("DispositivoSincronizzato").ToString());
                 }
-                this.DeviceHour.Text = SystemHour.Text;
-                MessageBox.Show(this.FindResource("DispositivoSincronizzato").ToString());
+                else
+                {
+                    MessageBox.Show(this.FindResource("NessunDispositivoConnesso").ToString());
+                }
             }
         }
 

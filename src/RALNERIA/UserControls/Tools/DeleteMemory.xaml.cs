@@ -220,9 +220,8 @@ namespace RALNERIA.UserControls.Tools
                         }
                         catch
                         {
-                            // This must go back to 0 because Execute_Click starts from
-                            // checks[fileIndex]. A leftover index would skip files or throw on the
-                            // next run.
+                            // The chain is over, so the index goes back to 0, where
+                            // Execute_Click also starts.
                             fileIndex = 0;
                             if (USB.IsConnect(device))
                                 USB.SendCommand(device, USB.USBCommands.Cmd_Get_FileList);
@@ -233,7 +232,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ec)
             {
                 Log.PendingError(ec);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -252,7 +251,7 @@ namespace RALNERIA.UserControls.Tools
                                     // nothing can be listed or deleted while either reports
                                     // another value. A non-numeric reply makes Convert.ToInt32
                                     // throw; Dispatcher.Invoke rethrows that into the outer catch,
-                                    // which closes the window.
+                                    // which closes the window on its own thread.
                                     if (Convert.ToInt32(message) != 0 && Convert.ToInt32(message) != 48)
 					                {
                                         MessageBox.Show(this.FindResource("ImpossibileCancellareInReg").ToString());
@@ -283,7 +282,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ec)
             {
                 Log.PendingError(ec);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
 		}
 
@@ -301,7 +300,7 @@ namespace RALNERIA.UserControls.Tools
                         c_tmp.Add(disp);
                     }
 
-                    c_tmp = new ObservableCollection<Instrument>(c_tmp.Where(disp => disp.Device != null && !ReferenceEquals(disp.Device, device)));
+                    c_tmp = new ObservableCollection<Instrument>(c_tmp.Where(disp => !ReferenceEquals(disp.Device, device)));
 
                     // The handler is detached while ItemsSource is replaced, because the swap
                     // clears the selection and the handler would then call ToString on a null
@@ -324,7 +323,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ec)
             {
                 Log.PendingError(ec);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -447,6 +446,7 @@ namespace RALNERIA.UserControls.Tools
         private void Execute_Click(object sender, RoutedEventArgs e)
         {
             checks.Clear();
+            fileIndex = 0;
 
             if (cbDevice.SelectedValue.ToString().Contains("USB"))
             {
@@ -462,8 +462,8 @@ namespace RALNERIA.UserControls.Tools
                             checks.Add(ch);
                     }
 
-                    // Deletion starts at checks[fileIndex], which relies on fileIndex having been
-                    // reset to 0 when the previous chain ended.
+                    // Deletion starts at checks[fileIndex], which was set back to 0 above, even
+                    // while an earlier chain is still running.
                     if (checks.Count > 0)
                         USB.SendCommand(disp.Device, USB.USBCommands.Cmd_Delete_File, checks[fileIndex].Content.ToString());
                 }

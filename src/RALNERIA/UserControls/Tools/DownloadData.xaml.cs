@@ -188,7 +188,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
         private void USB_DataReceived(USB.USBDevice device, USB.USBCommands command, string message)
@@ -214,7 +214,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -240,7 +240,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 
@@ -258,9 +258,9 @@ namespace RALNERIA.UserControls.Tools
                             Instrument serial = (Instrument)this.cbDevice.Items[i];
                             d.Add(serial);
                         }
-                        // Bluetooth entries have no Device set, so this filter keeps only USB
-                        // entries other than the detached one.
-                        d = d.Where(disp => disp.Device != null && disp.Device != device).ToList();
+                        // Bluetooth entries have no Device set, so this filter keeps them and the
+                        // USB entries other than the detached one.
+                        d = d.Where(disp => disp.Device != device).ToList();
                         // Replacing ItemsSource raises SelectionChanged with no selected value,
                         // which the handler cannot process. The handler is detached for the swap.
                         // Resetting the selection afterwards queries the new first entry.
@@ -281,7 +281,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                this.Close();
+                this.Dispatcher.Invoke(new Action(() => this.Close()));
             }
         }
 

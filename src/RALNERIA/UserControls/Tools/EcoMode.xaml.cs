@@ -92,6 +92,7 @@ namespace RALNERIA.UserControls.Tools
             // closes. Otherwise the closed window keeps receiving data and disconnect events.
             Closed += (c, d) =>
             {
+                if (timer != null) timer.Stop();
                 // Evento di ricezione dati dal device Bluetooth
                 BluetoothService.OnData -= BluetoothService_onReceivingData;
 
@@ -158,6 +159,9 @@ namespace RALNERIA.UserControls.Tools
             {
                 if (cbDevice.SelectedValue != null)
                 {
+                    // Save and Synchronize start enabled for each device until its recording
+                    // states say otherwise.
+                    btSave.IsEnabled = btSynchronize.IsEnabled = true;
                     // USB entries are the ones whose Address is "USB", set when the list is built.
                     if (cbDevice.SelectedValue.ToString().Contains("USB"))
                     {
@@ -249,7 +253,7 @@ namespace RALNERIA.UserControls.Tools
                         instruments.Add(instDevice);
                     }
 
-                    instruments = instruments.Where(disp => disp.Device != null && disp.Device != device).ToList();
+                    instruments = instruments.Where(disp => disp.Device != device).ToList();
                     cbDevice.ItemsSource = instruments;
 
                     // If the list is empty after filtering, the window closes and the main
@@ -267,7 +271,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                Close();
+                this.Dispatcher.Invoke(new Action(() => Close()));
             }
         }
 
@@ -334,7 +338,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                Close();
+                this.Dispatcher.Invoke(new Action(() => Close()));
             }
         }
 
@@ -349,8 +353,8 @@ namespace RALNERIA.UserControls.Tools
                     {
                         if (epprom == USB.USBEPPROM.EPPROM_PRec_State) // Se il risultato della query EPPROM è EPPROM_PRec_State allora va a fare la query sulla seconda variabile dell'EPPROM
                         {
-                            // Any state other than 0 or 48 disables Save and Synchronize. Nothing
-                            // in this window enables them again, even after the device is changed.
+                            // Any state other than 0 or 48 disables Save and Synchronize until
+                            // another device is chosen.
                             if (Convert.ToInt32(message) != 0 && Convert.ToInt32(message) != 48)
                             {
                                 bool value;
@@ -414,7 +418,7 @@ namespace RALNERIA.UserControls.Tools
             catch (Exception ex)
             {
                 Log.PendingError(ex);
-                Close();
+                this.Dispatcher.Invoke(new Action(() => Close()));
             }
         }
         #endregion
@@ -429,8 +433,9 @@ namespace RALNERIA.UserControls.Tools
             {
                 try
                 {
-                    // Every occurrence is removed, wherever it appears, before the prefix tests.
-                    message = message.Replace("0650", "");
+                    // The leading "0650" is removed before the prefix tests; the digits after it
+                    // are left as they are.
+                    if (message.StartsWith("0650")) message = message.Substring(4);
                     if (message.StartsWith("59011000006"))
                     {
                         //Ora di inizio
@@ -499,8 +504,8 @@ namespace RALNERIA.UserControls.Tools
                         // ignored.
                         message = message.Substring(message.Length - 1);// L'ultimo carattere è lo stato
 
-                        // A state other than 0 disables Save and Synchronize. Nothing here enables
-                        // them again.
+                        // A state other than 0 disables Save and Synchronize until another
+                        // device is chosen.
                         if (Convert.ToInt32(message) != 0)
                         {
                             bool value;
@@ -565,11 +570,12 @@ namespace RALNERIA.UserControls.Tools
 
                         BluetoothService.SendCommandUpdateECO(disp);
                         System.Threading.Thread.Sleep(500);
+                        // This message does not depend on any reply from the device, only on
+                        // the commands having been sent.
+                        MessageBox.Show(FindResource("ModalitaECOConfigurata").ToString(), "", MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
                     }
                 }
-                // This message does not depend on any reply from the device.
-                MessageBox.Show(FindResource("ModalitaECOConfigurata").ToString(), "", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -584,18 +590,18 @@ namespace RALNERIA.UserControls.Tools
             {
                 foreach (Device disp in BluetoothService.CurrentDeviceList)
                 {
-                    if (disp.BTHDevice.Address.Equals(cbDevice.SelectedValue))
+                    if (disp.BTHDevice.Address.Equals(cbDevice.SelectedValue) && BluetoothService.IsConnect(disp))
                     {
                         // Building the time from its parts drops the milliseconds of DateTime.Now.
                         BluetoothService.SendCommandSetDeviceHour(disp, new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second));
                         System.Threading.Thread.Sleep(500);
+                        // On Bluetooth the display is updated at once. On USB it waits for the
+                        // Cmd_Set_RTC reply.
+                        DeviceHour.Text = SystemHour.Text;
+                        MessageBox.Show(FindResource("DispositivoSincronizzato").ToString());
                         break;
                     }
                 }
-                // On Bluetooth the display is updated at once. On USB it waits for the Cmd_Set_RTC
-                // reply.
-                DeviceHour.Text = SystemHour.Text;
-                MessageBox.Show(FindResource("DispositivoSincronizzato").ToString());
             }
         }
 
