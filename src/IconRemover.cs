@@ -96,7 +96,6 @@ public class IconRemover
 
         // WS_EX_DLGMODALFRAME hides the caption icon. Frame style changes take effect only after
         // SetWindowPos with SWP_FRAMECHANGED, and the other flags keep position, size and Z order.
-        // The help hook is attached only in this branch.
         if (removeIcon)
         {
             // Get the current extended window style
@@ -107,10 +106,10 @@ public class IconRemover
 
             // Fix incorrectly sized WPF window
             SetWindowPos(hWnd, IntPtr.Zero, 0, 0, 0, 0, SWP_FRAMECHANGED | SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER);
-            // Register HelpHook as event handler
-            ((HwndSource)PresentationSource.FromVisual(window)).AddHook(HelpHook);
-
         }
+        // Register HelpHook as event handler, for the help button added above
+        if (addHelp)
+            ((HwndSource)PresentationSource.FromVisual(window)).AddHook(HelpHook);
     }
 
     private static void UpdateWindowStyle(Window window, IntPtr hWnd)

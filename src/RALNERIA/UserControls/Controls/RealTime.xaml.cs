@@ -350,7 +350,7 @@ namespace RALNERIA.UserControls.Controls
 
                             if(m.Unit == "°F")
                             {
-                                this.TempValue.Text = (Convert.ToDouble(this.TempValue.Text.Replace('.', ',')) * 1.8 + 32).ToString("F1").Replace(',', '.');
+                                this.TempValue.Text = (Convert.ToDouble(this.TempValue.Text, System.Globalization.CultureInfo.InvariantCulture) * 1.8 + 32).ToString("F1").Replace(',', '.');
                             }
 
                             strlen = (int.Parse((Buf[66] - 48).ToString()) * 100 + int.Parse((Buf[67] - 48).ToString()) * 10 + int.Parse((Buf[68] - 48).ToString()));
@@ -362,7 +362,7 @@ namespace RALNERIA.UserControls.Controls
 
                             if (m.Unit == "°F")
                             {
-                                this.UmiValue.Text = (Convert.ToDouble(this.UmiValue.Text.Replace('.', ',')) * 1.8 + 32).ToString("F1").Replace(',', '.');
+                                this.UmiValue.Text = (Convert.ToDouble(this.UmiValue.Text, System.Globalization.CultureInfo.InvariantCulture) * 1.8 + 32).ToString("F1").Replace(',', '.');
                             }
 
                         }
@@ -461,9 +461,12 @@ namespace RALNERIA.UserControls.Controls
         }
         /// <summary>
         /// Decodes one USB frame. Every field is a raw byte, and 16-bit values are low byte first.
+        /// Only display replies of this tab's meter are decoded; other meters and file downloads
+        /// raise the same event.
         /// </summary>
         void USB_RawDataReceived(USB.USBDevice device, USB.USBCommands command, byte[] message)
         {
+            if (device != usb || command != USB.USBCommands.Cmd_Get_Display) return;
             try
             {
                 Dispatcher.Invoke(new Action(() =>
@@ -624,7 +627,7 @@ namespace RALNERIA.UserControls.Controls
 
                         if (m.Unit == "°F")
                         {
-                            this.TempValue.Text = (Convert.ToDouble(this.TempValue.Text.Replace('.', ',')) * 1.8 + 32).ToString("F1").Replace(',', '.');
+                            this.TempValue.Text = (Convert.ToDouble(this.TempValue.Text, System.Globalization.CultureInfo.InvariantCulture) * 1.8 + 32).ToString("F1").Replace(',', '.');
                         }
 
                         pmin = message[24] + message[25] * 256;
@@ -634,7 +637,7 @@ namespace RALNERIA.UserControls.Controls
 
                         if (m.Unit == "°F")
                         {
-                            this.UmiValue.Text = (Convert.ToDouble(this.UmiValue.Text.Replace('.', ',')) * 1.8 + 32).ToString("F1").Replace(',', '.');
+                            this.UmiValue.Text = (Convert.ToDouble(this.UmiValue.Text, System.Globalization.CultureInfo.InvariantCulture) * 1.8 + 32).ToString("F1").Replace(',', '.');
                         }
                     }
 

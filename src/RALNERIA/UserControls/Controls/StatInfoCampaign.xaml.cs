@@ -55,8 +55,9 @@ namespace RALNERIA.UserControls.Controls
         private void ChargeCO2(List<Measurement> measurements)
         {
             // min and max start at 0 only as placeholders. The first measurement (i == 0)
-            // overwrites both, so all-negative data still gives the true extremes. With an empty
-            // list they stay 0 and the average becomes 0 / 0 = NaN.
+            // overwrites both, so all-negative data still gives the true extremes. An empty list
+            // leaves the statistics empty.
+            if (measurements.Count == 0) return;
             double min = 0;
             double max = 0;
             double media = 0;
@@ -91,6 +92,7 @@ namespace RALNERIA.UserControls.Controls
         /// <param name="measurements">Lista delle misurazioni</param>
         private void ChargeTemperature(List<Measurement> measurements)
         {
+            if (measurements.Count == 0) return;
             double min = 0;
             double max = 0;
             double media = 0;
@@ -124,6 +126,7 @@ namespace RALNERIA.UserControls.Controls
         /// <param name="misurazioni">Lista delle misurazioni</param>
         private void ChargeHumidity(List<Measurement> misurazioni)
         {
+            if (misurazioni.Count == 0) return;
             double min = 0;
             double max = 0;
             double media = 0;

@@ -195,6 +195,9 @@ namespace RALNERIA.UserControls.Visualization
                 }
             }
 
+            // Without a report path there are no notes to copy.
+            if (s1 == null || s2 == null) return;
+
             if(tcChartsTables.SelectedIndex == 0)
             {
                 s1.tbCampaignName.Text = s2.tbCampaignName.Text;

@@ -522,6 +522,12 @@ namespace RALNERIA.UserControls.Visualization
 
             PeriodBlock period = new PeriodBlock(panel);
             double Hc = 2.5 / Math.Log10(2);
+            // A row without both dates has nothing to calculate.
+            if (string.IsNullOrEmpty(period.TbDateFrom.Text) || string.IsNullOrEmpty(period.TbDateTo.Text))
+            {
+                MessageBox.Show(FindResource("PeriodoIncompleto").ToString());
+                return;
+            }
 
             List<Measurement> meas = FileCO2.GetMeasurements(win.activeReportPath, Convert.ToDateTime(period.TbDateFrom.Text), Convert.ToDateTime(period.TbDateTo.Text));
 
@@ -719,7 +725,8 @@ namespace RALNERIA.UserControls.Visualization
                     if (prd.CalendarTo.SelectedDate != null && (CalendarEnd.SelectedDate == prd.CalendarTo.SelectedDate))
                     {
                         // Set possible hour
-                        prd.SliderHTo.Maximum = hourMaxTo = dtmp.AddMinutes(1).Hour;
+                        // An end in the last minute of the day keeps hour 23.
+                        prd.SliderHTo.Maximum = hourMaxTo = Math.Max(dtmp.Hour, dtmp.AddMinutes(1).Hour);
                         if (dtmp.Hour == Convert.ToDateTime(prd.TbDateTo.Text).Hour)
                         {
                             // Set possible minute
@@ -727,7 +734,8 @@ namespace RALNERIA.UserControls.Visualization
                         }
                         else
                         {
-                            if (dtmp.AddMinutes(1).Hour > dtmp.Hour)
+                            // Only the hour after an end at minute 59 is limited to minute 0.
+                            if (dtmp.AddMinutes(1).Hour > dtmp.Hour && Convert.ToDateTime(prd.TbDateTo.Text).Hour == hourMaxTo)
                             {
                                 prd.SliderMTo.Maximum = minMaxTo = 0;
                             }
