@@ -162,11 +162,13 @@ namespace RALNERIA.UserControls.Tools
             this.cbDevice.ItemsSource = disps;
             // Choosing a device asks for its clock, which starts the reply chain: clock, space,
             // then the two recording states. Stop is only enabled for the USB entry. Configure
-            // and Synchronize start enabled for each device until its states say otherwise.
+            // (unless the memory is full) and Synchronize start enabled for each device until its
+            // states say otherwise.
             this.cbDevice.SelectionChanged += (sender, e) => {
                 if (cbDevice.SelectedValue != null)
                 {
-                    btConfigure.IsEnabled = btSynchronize.IsEnabled = enabled = true;
+                    btSynchronize.IsEnabled = enabled = true;
+                    btConfigure.IsEnabled = MemoryFull.Visibility != Visibility.Visible;
                     // The USB entry is recognised by its Address being "USB". Configure, Stop and
                     // Synchronize test for it the same way.
                     if (cbDevice.SelectedValue.ToString().Contains("USB"))
@@ -1301,8 +1303,8 @@ namespace RALNERIA.UserControls.Tools
                         DateTime date = new DateTime(year, month, day, hour, minute, second);
                         this.DeviceHour.Text = date.ToString("yyyy/MM/dd HH:mm:ss");
                         this.SystemHour.Text = String.Format("{0:yyyy/MM/dd HH:mm:ss}", DateTime.Now);
-                        // Same pattern as the USB clock reply. This local timer is separate from
-                        // the field.
+                        // Same pattern as the USB clock reply, kept in hourTimer and separate from
+                        // the timer field.
                         if (hourTimer != null) hourTimer.Stop();
                         DispatcherTimer timer = hourTimer = new DispatcherTimer();
                         timer.Interval = new TimeSpan(0, 0, 1);
