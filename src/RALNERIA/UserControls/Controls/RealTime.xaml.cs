@@ -178,8 +178,8 @@ namespace RALNERIA.UserControls.Controls
                         // inserted, e.g. 2345 becomes 234, then "23.4".
                         pmax = pmax / 10;
 
-                        string s = ",";
-                        if (System.Globalization.CultureInfo.CurrentCulture.Name.Contains("en")) s = ".";
+                        // The current culture's own separator, so the value parses in any culture.
+                        string s = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
 
                         m.Temperature = Convert.ToDouble(pmax.ToString().Insert(pmax.ToString().Length - 1, s));
 
