@@ -212,13 +212,11 @@ public static class USB
         // nothing and raises no event. The request is written on the caller's thread, and a new
         // thread waits for the reply and raises the event.
         Thread th;
-        USBDevice _device = device;
-        USBCommands _CMD = CMD;
         // Any exception before the worker starts ends in Disconnect, including a null device or a
         // failed write. For a null device that call does nothing.
         try
         {
-            if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+            if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
             {
               ThreadStart ThreadStart_Method_Get_RTC = null;
               ThreadStart ThreadStart_Method_Update_ECO = null;
@@ -239,15 +237,15 @@ public static class USB
               // Requests share one layout: byte 0 is the report ID, byte 1 is always 0x01, byte 2
               // is the command code, then any arguments. Replies echo the code in byte 2, carry a
               // status in byte 3 and data from byte 4.
-              switch (_CMD)
+              switch (CMD)
               {
                 case USBCommands.Cmd_Get_RTC:
                   CMD_Array = new byte[3];
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Get RTC
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Get RTC
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Get_RTC = delegate
                   {
@@ -258,8 +256,8 @@ public static class USB
                       // worker blocks while none comes.
                       do //check for command code
                       {
-                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                      } while (ReceivedUSBArray[2] != (byte)_CMD);
+                        ReceivedUSBArray = Read(device, (byte)CMD);
+                      } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
 
@@ -277,7 +275,7 @@ public static class USB
                       message = message + ReceivedUSBArray[4];
                     }
                     // Events are raised on this worker thread, not on the caller's thread.
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Get_RTC);
@@ -288,8 +286,8 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Update ECO
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Update ECO
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Update_ECO = delegate
                   {
@@ -297,13 +295,13 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                      } while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                      } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
                     // Only the acknowledgement is awaited. The status byte is not passed on, and
                     // the message is always empty.
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Update_ECO);
@@ -315,8 +313,8 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Get SSD Info
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Get SSD Info
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Get_SSD_Info = delegate
                   {
@@ -324,8 +322,8 @@ public static class USB
                     {
                       do //check for command code
                         {
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                        } while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                        } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
                     if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= 12)
@@ -336,7 +334,7 @@ public static class USB
                         message += ":";
                         message += Convert.ToString(ReceivedUSBArray[8] * 1000 + ReceivedUSBArray[9] * 100 + ReceivedUSBArray[10] * 10 + ReceivedUSBArray[11]);
                     }
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Get_SSD_Info);
@@ -351,7 +349,7 @@ public static class USB
                   // Listing starts with 0x52, which has no USBCommands member. Only after its
                   // reply shows status 0 are the 0x53 requests sent, each returning one entry.
                   CMD_Array[2] = InitFileList;//Command code - Init File List
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Get_FileList = delegate
                   {
@@ -360,7 +358,7 @@ public static class USB
                       //Check whether the command execution has started.
                       do
                       {
-                        ReceivedUSBArray = Read(_device, (byte)InitFileList);
+                        ReceivedUSBArray = Read(device, (byte)InitFileList);
                       } while (ReceivedUSBArray[2] != (byte)InitFileList);
                     }
                     catch { }
@@ -368,12 +366,12 @@ public static class USB
                     {
                       // The same three-byte array is reused, so every write inside the loop below
                       // sends 0x53.
-                      CMD_Array[2] = (byte)_CMD;//Command code - Read File...
+                      CMD_Array[2] = (byte)CMD;//Command code - Read File...
                       message = "";
                       do
                       {
                         //1.Sending instruction to read the next file from the list
-                        try { _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length); }
+                        try { device.HidStream.Write(CMD_Array, 0, CMD_Array.Length); }
                         catch { break; }
                         ReceivedUSBArray = null;
                         try
@@ -381,8 +379,8 @@ public static class USB
                           //Waiting for the result of the operation
                           do
                           {
-                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                          } while (ReceivedUSBArray[2] != (byte)_CMD);
+                            ReceivedUSBArray = Read(device, (byte)CMD);
+                          } while (ReceivedUSBArray[2] != (byte)CMD);
                         }
                         catch { }
                         //Consider the args string of this result
@@ -414,7 +412,7 @@ public static class USB
                       //The file transfer is completed
                     }
 
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Get_FileList);
@@ -427,8 +425,8 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Clear_PRec
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Cmd_Clear_PRec
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Clear_PRec = delegate
                   {
@@ -436,11 +434,11 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                      } while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                      } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Clear_PRec);
@@ -453,8 +451,8 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Start_PRec
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Cmd_Start_PRec
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Start_PRec = delegate
                   {
@@ -462,11 +460,11 @@ public static class USB
                     {
                       do //check for command code
                       {
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                      } while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                      } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Start_PRec);
@@ -479,8 +477,8 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Stop_PRec
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Cmd_Stop_PRec
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Stop_PRec = delegate
                   {
@@ -488,11 +486,11 @@ public static class USB
                     {
                       do //check for command code
                         {
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                        } while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                        } while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
-                    if (DataReceived != null) DataReceived(_device, _CMD, message);
+                    if (DataReceived != null) DataReceived(device, CMD, message);
                   };
 
                   th = new Thread(ThreadStart_Method_Stop_PRec);
@@ -505,21 +503,21 @@ public static class USB
                   //Write Operation
                   CMD_Array[0] = 0x00;//ReportID - not important
                   CMD_Array[1] = 0x01;//Transfer length
-                  CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Get_Display
-                  _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                  CMD_Array[2] = (byte)CMD;//Command code - Cmd_Get_Display
+                  device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                   ThreadStart_Method_Get_Display = delegate
                   {
                     try
                     {
                       do //check for command code
-                          ReceivedUSBArray = Read(_device, (byte)_CMD);
-                      while (ReceivedUSBArray[2] != (byte)_CMD);
+                          ReceivedUSBArray = Read(device, (byte)CMD);
+                      while (ReceivedUSBArray[2] != (byte)CMD);
                     }
                     catch { }
                     // The whole reply report is passed on, header included, so the data starts at
                     // index 4. It is null if the first read threw.
-                    if (RawDataReceived != null) RawDataReceived(_device, _CMD, ReceivedUSBArray);
+                    if (RawDataReceived != null) RawDataReceived(device, CMD, ReceivedUSBArray);
                   };
 
                   th = new Thread(ThreadStart_Method_Get_Display);
@@ -531,7 +529,7 @@ public static class USB
         }
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
     
@@ -542,12 +540,9 @@ public static class USB
     public static void SendCommand(USBDevice device, USBCommands CMD, string value)
     {
         Thread th;
-        USBDevice _device = device;
-        USBCommands _CMD = CMD;
-        string _value = value;
         try
         {
-            if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+            if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
             {
               ThreadStart ThreadStart_Method_Erase_EPPROM_Page = null;
               ThreadStart ThreadStart_Method_Delete_File = null;
@@ -558,7 +553,7 @@ public static class USB
                 string message = "";
 
                 th = null;
-                switch (_CMD)
+                switch (CMD)
                 {
                     case USBCommands.Cmd_Erase_EPPROM_Page:
                         #region Cmd_Erase_EPPROM_Page
@@ -566,11 +561,11 @@ public static class USB
                         //Write Operation
                         CMD_Array[0] = 0x00;//ReportID - not important
                         CMD_Array[1] = 0x01;//Transfer length
-                        CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Erase_EPPROM_Page
+                        CMD_Array[2] = (byte)CMD;//Command code - Cmd_Erase_EPPROM_Page
                         // value must parse as an integer from 0 to 255. Anything else throws here,
                         // and the catch below disconnects the device.
-                        CMD_Array[3] = Convert.ToByte(Convert.ToInt32(_value));//Page - 0..15
-                        _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                        CMD_Array[3] = Convert.ToByte(Convert.ToInt32(value));//Page - 0..15
+                        device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                         ThreadStart_Method_Erase_EPPROM_Page = delegate
                         {
@@ -578,11 +573,11 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = Read(_device, 0x32);
+                                    ReceivedUSBArray = Read(device, 0x32);
                                 } while (ReceivedUSBArray[2] != 0x32); //0x32 - Command: Cmd_Erase_EPPROM_Page;
                             }
                             catch { }
-                            if (DataReceived != null) DataReceived(_device, _CMD, message);
+                            if (DataReceived != null) DataReceived(device, CMD, message);
                         };
 
                         th = new Thread(ThreadStart_Method_Erase_EPPROM_Page);
@@ -593,21 +588,21 @@ public static class USB
                       #region Cmd_Delete_File
                       // The name length goes at byte 3 and the name from byte 4, one byte per
                       // character.
-                      CMD_Array = new byte[4 + _value.Length];
+                      CMD_Array = new byte[4 + value.Length];
                       //Write Operation
                       CMD_Array[0] = 0x00;//ReportID - not important
                       CMD_Array[1] = 0x01;//Transfer length
-                      CMD_Array[2] = (byte)_CMD;//Command code - Delete File...
+                      CMD_Array[2] = (byte)CMD;//Command code - Delete File...
                       // A name longer than 255 characters throws here and disconnects the device.
-                      CMD_Array[3] = Convert.ToByte(_value.Length);//FileName.Len
-                      for (int i = 0; i < _value.Length; i++)
+                      CMD_Array[3] = Convert.ToByte(value.Length);//FileName.Len
+                      for (int i = 0; i < value.Length; i++)
                       {
                         // Convert.ToByte throws for characters above U+00FF, which disconnects the
                         // device.
-                        CMD_Array[4 + i] = Convert.ToByte(_value[i]);
+                        CMD_Array[4 + i] = Convert.ToByte(value[i]);
                       }
 
-                      _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                      device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                       ThreadStart_Method_Delete_File = delegate
                       {
@@ -615,11 +610,11 @@ public static class USB
                         {
                           do //check for command code
                           {
-                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                          } while (ReceivedUSBArray[2] != (byte)_CMD); //0x51 - Command: (Cmd_Delete_File)
+                            ReceivedUSBArray = Read(device, (byte)CMD);
+                          } while (ReceivedUSBArray[2] != (byte)CMD); //0x51 - Command: (Cmd_Delete_File)
                         }
                         catch { }
-                        if (DataReceived != null) DataReceived(_device, _CMD, message);
+                        if (DataReceived != null) DataReceived(device, CMD, message);
                       };
 
                       th = new Thread(ThreadStart_Method_Delete_File);
@@ -628,21 +623,21 @@ public static class USB
                         break;
                     case USBCommands.Cmd_Get_File:
                         #region Cmd_Get_File
-                        CMD_Array = new byte[4 + _value.Length];
+                        CMD_Array = new byte[4 + value.Length];
                         //Write Operation
                         CMD_Array[0] = 0x00;//ReportID - not important
                         CMD_Array[1] = 0x01;//Transfer length
                         // Get_File takes two steps: 0x54 returns the size, then repeated 0x55
                         // requests fetch the pages.
                         CMD_Array[2] = 0x54;//Command code - Get File: Get_FileSize
-                        CMD_Array[3] = Convert.ToByte(_value.Length);//FileName.Len
-                        for (int i = 0; i < _value.Length; i++)
+                        CMD_Array[3] = Convert.ToByte(value.Length);//FileName.Len
+                        for (int i = 0; i < value.Length; i++)
                         {
                             // The cast keeps only the low byte of each character, and never
                             // throws.
-                            CMD_Array[i + 4] = (byte)_value[i];//FileName
+                            CMD_Array[i + 4] = (byte)value[i];//FileName
                         }
-                        _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                        device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                         ThreadStart_Method_Get_File = delegate
                         {
@@ -650,7 +645,7 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = Read(_device, 0x54);
+                                    ReceivedUSBArray = Read(device, 0x54);
                                 } while (ReceivedUSBArray[2] != 0x54);//0x54 - Command: Cmd_Get_FileSize;
                             }
                             catch { }
@@ -662,15 +657,15 @@ public static class USB
                                 // The page request puts the page count at byte 4 and the name from
                                 // byte 5, one byte later than in the size request. That is why the
                                 // array has one extra byte.
-                                CMD_Array = new byte[4 + 1 + _value.Length];
+                                CMD_Array = new byte[4 + 1 + value.Length];
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = 0x55;//Command code - Get File: Содержимое_файла(6кБайт);
-                                CMD_Array[3] = Convert.ToByte(_value.Length);//FileName.Len
-                                for (int i = 0; i < _value.Length; i++)
+                                CMD_Array[3] = Convert.ToByte(value.Length);//FileName.Len
+                                for (int i = 0; i < value.Length; i++)
                                 {
-                                    CMD_Array[i + 5] = (byte)_value[i];//FileName
+                                    CMD_Array[i + 5] = (byte)value[i];//FileName
                                 }
 
                                 // From here on, fileSize and offset count 6-byte pages, not bytes.
@@ -698,7 +693,7 @@ public static class USB
                                     CMD_Array[4] = (byte)count;//Page.Count (1 page = 6 bite)
                                     try
                                     {
-                                        _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                        device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
                                         //Get File: Содержимое_файла
                                     }
                                     catch
@@ -713,7 +708,7 @@ public static class USB
                                     {
                                         do //check for command code
                                         {
-                                            ReceivedUSBArray = Read(_device, 0x55);
+                                            ReceivedUSBArray = Read(device, 0x55);
                                         } while (ReceivedUSBArray[2] != 0x55);//0x55 - Command: Get File Page...
                                     }
                                     catch { }
@@ -759,14 +754,14 @@ public static class USB
 
                                     // fileData holds six bytes for each page received; 1024 pages
                                     // give 6144 bytes.
-                                    if (RawDataReceived != null) RawDataReceived(_device, _CMD, fileData);
+                                    if (RawDataReceived != null) RawDataReceived(device, CMD, fileData);
                                 }
                             }
                             else
                             {
                                 // A missing or failed size reply is reported as null data. A size
                                 // of 0 instead skips the loop and delivers an empty array.
-                                if (RawDataReceived != null) RawDataReceived(_device, _CMD, null);
+                                if (RawDataReceived != null) RawDataReceived(device, CMD, null);
                             }
                         };
 
@@ -779,7 +774,7 @@ public static class USB
         }
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
 
@@ -789,11 +784,9 @@ public static class USB
     public static void SendCommand(USBDevice device, USBCommands CMD, DateTime date)
     {
         Thread th;
-        USBDevice _device = device;
-        USBCommands _CMD = CMD;
         try
         {
-            if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+            if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
             {
               ThreadStart ThreadStart_Method_Set_RTC = null;
               ThreadStart ThreadStart_Method_Append_PRec = null;
@@ -803,14 +796,14 @@ public static class USB
                 string message = "";
 
                 th = null;
-                switch (_CMD)
+                switch (CMD)
                 {
                     case USBCommands.Cmd_Set_RTC:
                             #region
                             CMD_Array = new byte[10];
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Set_RTC
+                            CMD_Array[2] = (byte)CMD;//Command code - Cmd_Set_RTC
 
                             // Bytes 3 to 9 hold second, minute, hour, day of week (Sunday = 0),
                             // day, month and two-digit year.
@@ -824,19 +817,19 @@ public static class USB
                             // "24" and is sent as 24.
                             CMD_Array[9] = Convert.ToByte(date.Year.ToString().Substring(2));
 
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Set_RTC = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
                                     
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
-                                if (DataReceived != null) DataReceived(_device, _CMD, message);
+                                if (DataReceived != null) DataReceived(device, CMD, message);
                             };
                             th = new Thread(ThreadStart_Method_Set_RTC);
                             th.Start();
@@ -847,7 +840,7 @@ public static class USB
                       CMD_Array = new byte[10];
                       CMD_Array[0] = 0x00;//ReportID - not important
                       CMD_Array[1] = 0x01;//Transfer length
-                      CMD_Array[2] = (byte)_CMD;//Command code - Cmd_Append_PRec
+                      CMD_Array[2] = (byte)CMD;//Command code - Cmd_Append_PRec
 
                       CMD_Array[3] = Convert.ToByte(date.Second);
                       CMD_Array[4] = Convert.ToByte(date.Minute);
@@ -857,7 +850,7 @@ public static class USB
                       CMD_Array[8] = Convert.ToByte(date.Month);
                       CMD_Array[9] = Convert.ToByte(date.Year.ToString().Substring(2));
 
-                      _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                      device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                       ThreadStart_Method_Append_PRec = delegate
                       {
@@ -865,11 +858,11 @@ public static class USB
                         {
                           do //check for command code
                           {
-                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                          } while (ReceivedUSBArray[2] != (byte)_CMD);
+                            ReceivedUSBArray = Read(device, (byte)CMD);
+                          } while (ReceivedUSBArray[2] != (byte)CMD);
                         }
                         catch { }
-                        if (DataReceived != null) DataReceived(_device, _CMD, message);
+                        if (DataReceived != null) DataReceived(device, CMD, message);
                       };
 
                       th = new Thread(ThreadStart_Method_Append_PRec);
@@ -881,7 +874,7 @@ public static class USB
         }
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
 
@@ -892,12 +885,9 @@ public static class USB
     public static void SendCommand(USBDevice device, USBCommands CMD, USBEPPROM EPPROM)
     {
        Thread th;
-       USBDevice _device = device;
-       USBCommands _CMD = CMD;
-       USBEPPROM _EPPROM = EPPROM;
       try
       {
-        if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+        if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
         {
           ThreadStart ThreadStart_Method_Get_EPPROM_PRecUnit = null;
           ThreadStart ThreadStart_Method_Get_EPPROM_PRecState = null;
@@ -913,10 +903,10 @@ public static class USB
           string message = "";
 
           th = null;
-            switch (_CMD)
+            switch (CMD)
             {
                 case USBCommands.Cmd_Get_EPPROM:
-                    switch (_EPPROM)
+                    switch (EPPROM)
                     {
                         case USBEPPROM.EPPROM_PRec_Unit:
                             #region
@@ -924,22 +914,22 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             // Bytes 3 and 4 are the same pair the Set case for this field writes.
                             // Byte 5 is the number of bytes to read, and the reply length check
                             // below requires 4 plus that count.
                             CMD_Array[3] = (byte)0x02;
                             CMD_Array[4] = (byte)0x01;
                             CMD_Array[5] = (byte)0x01;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_PRecUnit = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
 
                                 }
                                 catch { }
@@ -949,7 +939,7 @@ public static class USB
                                     // so a stored '1' (0x31) comes back as "49".
                                     message = ReceivedUSBArray[4].ToString();
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_PRecUnit);
@@ -962,26 +952,26 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x02;
                             CMD_Array[4] = (byte)0x00;
                             CMD_Array[5] = (byte)0x01;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_PRecState = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= (4 + 1))
                                 {
                                     message = ReceivedUSBArray[4].ToString();
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_PRecState);
@@ -994,26 +984,26 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x02;
                             CMD_Array[4] = (byte)0x0A;
                             CMD_Array[5] = (byte)0x01;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_MRecState = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= (4 + 1))
                                 {
                                     message = ReceivedUSBArray[4].ToString();
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_MRecState);
@@ -1026,19 +1016,19 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x0b;
                             CMD_Array[4] = (byte)0x00;
                             CMD_Array[5] = (byte)0x06;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_ECO_Start = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 // Text fields end at a '^' or at their fixed length, whichever
@@ -1053,7 +1043,7 @@ public static class USB
                                         message += Convert.ToChar(ReceivedUSBArray[4 + i]);
                                     }
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_ECO_Start);
@@ -1066,19 +1056,19 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x0b;
                             CMD_Array[4] = (byte)0x06;
                             CMD_Array[5] = (byte)0x06;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_ECO_Stop = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= (4 + 6))
@@ -1090,7 +1080,7 @@ public static class USB
                                         message += Convert.ToChar(ReceivedUSBArray[4 + i]);
                                     }
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_ECO_Stop);
@@ -1103,19 +1093,19 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x01;
                             CMD_Array[4] = (byte)0x00;
                             CMD_Array[5] = (byte)11;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Friendly_Name = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 // The name is at most 11 characters and is cut at the first '^'.
@@ -1128,7 +1118,7 @@ public static class USB
                                         message += Convert.ToChar(ReceivedUSBArray[4 + i]);
                                     }
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_Friendly_Name);
@@ -1141,19 +1131,19 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x01;
                             CMD_Array[4] = (byte)0x10;
                             CMD_Array[5] = (byte)16;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Campaign_Name = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 // The name is at most 16 characters and is cut at the first '^'.
@@ -1166,7 +1156,7 @@ public static class USB
                                         message += Convert.ToChar(ReceivedUSBArray[4 + i]);
                                     }
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_Campaign_Name);
@@ -1179,19 +1169,19 @@ public static class USB
                             //Write Operation
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
-                            CMD_Array[2] = (byte)_CMD; //Command code - Get EPPROM
+                            CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
                             CMD_Array[3] = (byte)0x02;
                             CMD_Array[4] = (byte)0x0B;
                             CMD_Array[5] = (byte)0x01;
-                            _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                            device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Lock = delegate
                             {
                                 try
                                 {
                                     do //check for command code
-                                        ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                    while (ReceivedUSBArray[2] != (byte)_CMD);
+                                        ReceivedUSBArray = Read(device, (byte)CMD);
+                                    while (ReceivedUSBArray[2] != (byte)CMD);
                                 }
                                 catch { }
                                 if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= (4 + 1))
@@ -1200,7 +1190,7 @@ public static class USB
                                     // of the byte.
                                     message = ReceivedUSBArray[4].ToString();
                                 }
-                                if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                             };
 
                             th = new Thread(ThreadStart_Method_Get_EPPROM_Lock);
@@ -1214,7 +1204,7 @@ public static class USB
         }
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
 
@@ -1225,13 +1215,9 @@ public static class USB
     public static void SendCommand(USBDevice device, USBCommands CMD, USBEPPROM EPPROM, string value)
     {
         Thread th;
-        USBDevice _device = device;
-        USBCommands _CMD = CMD;
-        USBEPPROM _EPPROM = EPPROM;
-        string _value = value;
         try
         {
-            if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+            if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
             {
               ThreadStart ThreadStart_Method_Set_EPPROM_PRecUnit = null;
               ThreadStart ThreadStart_Method_Set_EPPROM_Friendly_Name = null;
@@ -1244,10 +1230,10 @@ public static class USB
               string message = "";
 
               th = null;
-                switch (_CMD)
+                switch (CMD)
                 {
                     case USBCommands.Cmd_Set_EPPROM:
-                        switch (_EPPROM)
+                        switch (EPPROM)
                         {
                             case USBEPPROM.EPPROM_PRec_Unit:
                                 #region EPPROM_PRec_Unit
@@ -1255,26 +1241,26 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x02;
                                 CMD_Array[4] = (byte)0x01;
                                 CMD_Array[5] = (byte)0x01; //Max Len
                                 // value must parse as an integer; 0 stores the character '0' and
                                 // any other number stores '1'. Text that is not a number throws
                                 // and disconnects the device.
-                                CMD_Array[6] = Convert.ToInt32(_value) == 0 ? Convert.ToByte('0') : Convert.ToByte('1');//
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                CMD_Array[6] = Convert.ToInt32(value) == 0 ? Convert.ToByte('0') : Convert.ToByte('1');//
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Set_EPPROM_PRecUnit = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Set_EPPROM_PRecUnit);
@@ -1286,34 +1272,34 @@ public static class USB
                                 // A name of exactly 11 characters fills the field with no
                                 // terminator. A shorter one gets '^' so the read stops there: "AB"
                                 // is sent as "AB^" with byte 5 = 3.
-                                _value = (_value.Length == 11) ? _value : _value + '^';
-                                CMD_Array = new byte[6 + _value.Length];
+                                value = (value.Length == 11) ? value : value + '^';
+                                CMD_Array = new byte[6 + value.Length];
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x01;
                                 CMD_Array[4] = (byte)0x00;
                                 // Here byte 5 is the number of data bytes that follow.
-                                CMD_Array[5] = Convert.ToByte(_value.Length); //Max Len
-                                for (int i = 0; i < _value.Length; i++)
+                                CMD_Array[5] = Convert.ToByte(value.Length); //Max Len
+                                for (int i = 0; i < value.Length; i++)
                                 {
                                     // Convert.ToByte throws for characters above U+00FF, which
                                     // disconnects the device.
-                                    CMD_Array[6 + i] = Convert.ToByte(_value[i]);
+                                    CMD_Array[6 + i] = Convert.ToByte(value[i]);
                                 }
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Set_EPPROM_Friendly_Name = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Set_EPPROM_Friendly_Name);
@@ -1324,31 +1310,31 @@ public static class USB
                                 #region EPPROM Campaign_Name
                                 // Same rule as the friendly name, but the field is 16 characters
                                 // wide.
-                                _value = (_value.Length == 16) ? _value : _value + '^';
-                                CMD_Array = new byte[6 + _value.Length];
+                                value = (value.Length == 16) ? value : value + '^';
+                                CMD_Array = new byte[6 + value.Length];
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x01;
                                 CMD_Array[4] = (byte)0x10;
-                                CMD_Array[5] = Convert.ToByte(_value.Length); //Max Len
-                                for (int i = 0; i < _value.Length; i++)
+                                CMD_Array[5] = Convert.ToByte(value.Length); //Max Len
+                                for (int i = 0; i < value.Length; i++)
                                 {
-                                    CMD_Array[6 + i] = Convert.ToByte(_value[i]);
+                                    CMD_Array[6 + i] = Convert.ToByte(value[i]);
                                 }
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Set_EPPROM_Campaign_Name = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Set_EPPROM_Campaign_Name);
@@ -1361,28 +1347,28 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x02;
                                 CMD_Array[4] = (byte)0x06;
                                 CMD_Array[5] = (byte)0x03; //Max Len
                                 // value needs at least three characters. Only the first three are
                                 // sent, each as its character code, and a shorter value throws and
                                 // disconnects the device.
-                                CMD_Array[6] = Convert.ToByte(_value[0]);
-                                CMD_Array[7] = Convert.ToByte(_value[1]);
-                                CMD_Array[8] = Convert.ToByte(_value[2]);
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                CMD_Array[6] = Convert.ToByte(value[0]);
+                                CMD_Array[7] = Convert.ToByte(value[1]);
+                                CMD_Array[8] = Convert.ToByte(value[2]);
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Set_EPPROM_Sampling_Time = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Set_EPPROM_Sampling_Time);
@@ -1395,27 +1381,27 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x02;
                                 CMD_Array[4] = (byte)0x0B;
                                 CMD_Array[5] = (byte)0x01; //Max Len
                                 // Convert.ToBoolean accepts only "True" or "False" (any case), and
                                 // null gives false. Text such as "1" throws and disconnects the
                                 // device.
-                                CMD_Array[6] = Convert.ToBoolean(_value) ? Convert.ToByte('1') : Convert.ToByte('0');//
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                CMD_Array[6] = Convert.ToBoolean(value) ? Convert.ToByte('1') : Convert.ToByte('0');//
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Set_EPPROM_Lock = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
 
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Set_EPPROM_Lock);
@@ -1430,7 +1416,7 @@ public static class USB
 
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
     
@@ -1440,12 +1426,9 @@ public static class USB
     public static void SendCommand(USBDevice device, USBCommands CMD, USBEPPROM EPPROM, TimeSpan time)
     {
         Thread th;
-        USBDevice _device = device;
-        USBCommands _CMD = CMD;
-        USBEPPROM _EPPROM = EPPROM;
         try
         {
-            if (_device.HidStream != null && _device.HidStream.CanRead && _device.HidStream.CanWrite)
+            if (device.HidStream != null && device.HidStream.CanRead && device.HidStream.CanWrite)
             {
               ThreadStart ThreadStart_Method_Get_EPPROM_ECO_Start = null;
               ThreadStart ThreadStart_Method_Get_EPPROM_ECO_Stop = null;
@@ -1455,10 +1438,10 @@ public static class USB
                 string message = "";
 
               th = null;
-                switch (_CMD)
+                switch (CMD)
                 {
                     case USBCommands.Cmd_Set_EPPROM:
-                        switch (_EPPROM)
+                        switch (EPPROM)
                         {
                             case USBEPPROM.EPPROM_ECO_Start:
                                 #region
@@ -1466,7 +1449,7 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 // These are the same bytes 3 to 5 that the matching read case
                                 // sends.
                                 CMD_Array[3] = (byte)0x0b;
@@ -1481,18 +1464,18 @@ public static class USB
                                 CMD_Array[9] = Convert.ToByte(AddZero(time.Minutes)[1]);
                                 CMD_Array[10] = Convert.ToByte(AddZero(time.Seconds)[0]);
                                 CMD_Array[11] = Convert.ToByte(AddZero(time.Seconds)[1]);
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Get_EPPROM_ECO_Start = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Get_EPPROM_ECO_Start);
@@ -1505,7 +1488,7 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = (byte)_CMD; //Command code - Set EPPROM
+                                CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 CMD_Array[3] = (byte)0x0b;
                                 CMD_Array[4] = (byte)0x06;
                                 CMD_Array[5] = (byte)6;
@@ -1515,18 +1498,18 @@ public static class USB
                                 CMD_Array[9] = Convert.ToByte(AddZero(time.Minutes)[1]);
                                 CMD_Array[10] = Convert.ToByte(AddZero(time.Seconds)[0]);
                                 CMD_Array[11] = Convert.ToByte(AddZero(time.Seconds)[1]);
-                                _device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
+                                device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                                 ThreadStart_Method_Get_EPPROM_ECO_Stop = delegate
                                 {
                                     try
                                     {
                                         do //check for command code
-                                            ReceivedUSBArray = Read(_device, (byte)_CMD);
-                                        while (ReceivedUSBArray[2] != (byte)_CMD);
+                                            ReceivedUSBArray = Read(device, (byte)CMD);
+                                        while (ReceivedUSBArray[2] != (byte)CMD);
                                     }
                                     catch { }
-                                    if (EPPROMDataReceived != null) EPPROMDataReceived(_device, _CMD, _EPPROM, message);
+                                    if (EPPROMDataReceived != null) EPPROMDataReceived(device, CMD, EPPROM, message);
                                 };
 
                                 th = new Thread(ThreadStart_Method_Get_EPPROM_ECO_Stop);
@@ -1540,7 +1523,7 @@ public static class USB
         }
         catch
         {
-            Disconnect(_device);
+            Disconnect(device);
         }
     }
 
