@@ -47,7 +47,7 @@ public static class USB
 
     /// <summary>
     /// Each value is sent as byte 2 of a request and matched against byte 2 of replies. Get_File
-    /// sends Cmd_Get_FileSize and Cmd_Get_File as literals.
+    /// sends Cmd_Get_FileSize first, then Cmd_Get_File for the pages.
     /// </summary>
     public enum USBCommands : byte {
         Cmd_Get_RTC = 0x0C,
@@ -358,8 +358,8 @@ public static class USB
                       //Check whether the command execution has started.
                       do
                       {
-                        ReceivedUSBArray = Read(device, (byte)InitFileList);
-                      } while (ReceivedUSBArray[2] != (byte)InitFileList);
+                        ReceivedUSBArray = Read(device, InitFileList);
+                      } while (ReceivedUSBArray[2] != InitFileList);
                     }
                     catch { }
                     if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00)
@@ -573,8 +573,8 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = Read(device, 0x32);
-                                } while (ReceivedUSBArray[2] != 0x32); //0x32 - Command: Cmd_Erase_EPPROM_Page;
+                                    ReceivedUSBArray = Read(device, (byte)CMD);
+                                } while (ReceivedUSBArray[2] != (byte)CMD);
                             }
                             catch { }
                             if (DataReceived != null) DataReceived(device, CMD, message);
@@ -629,7 +629,7 @@ public static class USB
                         CMD_Array[1] = 0x01;//Transfer length
                         // Get_File takes two steps: 0x54 returns the size, then repeated 0x55
                         // requests fetch the pages.
-                        CMD_Array[2] = 0x54;//Command code - Get File: Get_FileSize
+                        CMD_Array[2] = (byte)USBCommands.Cmd_Get_FileSize;//Command code - Get File: Get_FileSize
                         CMD_Array[3] = Convert.ToByte(value.Length);//FileName.Len
                         for (int i = 0; i < value.Length; i++)
                         {
@@ -645,8 +645,8 @@ public static class USB
                             {
                                 do //check for command code
                                 {
-                                    ReceivedUSBArray = Read(device, 0x54);
-                                } while (ReceivedUSBArray[2] != 0x54);//0x54 - Command: Cmd_Get_FileSize;
+                                    ReceivedUSBArray = Read(device, (byte)USBCommands.Cmd_Get_FileSize);
+                                } while (ReceivedUSBArray[2] != (byte)USBCommands.Cmd_Get_FileSize);
                             }
                             catch { }
                             if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00 && ReceivedUSBArray.Length >= (4 + 4))
@@ -661,7 +661,7 @@ public static class USB
                                 //Write Operation
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
-                                CMD_Array[2] = 0x55;//Command code - Get File: Содержимое_файла(6кБайт);
+                                CMD_Array[2] = (byte)USBCommands.Cmd_Get_File;//Command code - Get File: Содержимое_файла(6кБайт);
                                 CMD_Array[3] = Convert.ToByte(value.Length);//FileName.Len
                                 for (int i = 0; i < value.Length; i++)
                                 {
@@ -708,8 +708,8 @@ public static class USB
                                     {
                                         do //check for command code
                                         {
-                                            ReceivedUSBArray = Read(device, 0x55);
-                                        } while (ReceivedUSBArray[2] != 0x55);//0x55 - Command: Get File Page...
+                                            ReceivedUSBArray = Read(device, (byte)USBCommands.Cmd_Get_File);
+                                        } while (ReceivedUSBArray[2] != (byte)USBCommands.Cmd_Get_File);//Get File Page...
                                     }
                                     catch { }
                                     if (ReceivedUSBArray != null && ReceivedUSBArray[3] == 0x00)
@@ -918,9 +918,9 @@ public static class USB
                             // Bytes 3 and 4 are the same pair the Set case for this field writes.
                             // Byte 5 is the number of bytes to read, and the reply length check
                             // below requires 4 plus that count.
-                            CMD_Array[3] = (byte)0x02;
-                            CMD_Array[4] = (byte)0x01;
-                            CMD_Array[5] = (byte)0x01;
+                            CMD_Array[3] = 0x02;
+                            CMD_Array[4] = 0x01;
+                            CMD_Array[5] = 0x01;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_PRecUnit = delegate
@@ -953,9 +953,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x02;
-                            CMD_Array[4] = (byte)0x00;
-                            CMD_Array[5] = (byte)0x01;
+                            CMD_Array[3] = 0x02;
+                            CMD_Array[4] = 0x00;
+                            CMD_Array[5] = 0x01;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_PRecState = delegate
@@ -985,9 +985,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x02;
-                            CMD_Array[4] = (byte)0x0A;
-                            CMD_Array[5] = (byte)0x01;
+                            CMD_Array[3] = 0x02;
+                            CMD_Array[4] = 0x0A;
+                            CMD_Array[5] = 0x01;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_MRecState = delegate
@@ -1017,9 +1017,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x0b;
-                            CMD_Array[4] = (byte)0x00;
-                            CMD_Array[5] = (byte)0x06;
+                            CMD_Array[3] = 0x0b;
+                            CMD_Array[4] = 0x00;
+                            CMD_Array[5] = 0x06;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_ECO_Start = delegate
@@ -1057,9 +1057,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x0b;
-                            CMD_Array[4] = (byte)0x06;
-                            CMD_Array[5] = (byte)0x06;
+                            CMD_Array[3] = 0x0b;
+                            CMD_Array[4] = 0x06;
+                            CMD_Array[5] = 0x06;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_ECO_Stop = delegate
@@ -1094,9 +1094,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x01;
-                            CMD_Array[4] = (byte)0x00;
-                            CMD_Array[5] = (byte)11;
+                            CMD_Array[3] = 0x01;
+                            CMD_Array[4] = 0x00;
+                            CMD_Array[5] = 11;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Friendly_Name = delegate
@@ -1132,9 +1132,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x01;
-                            CMD_Array[4] = (byte)0x10;
-                            CMD_Array[5] = (byte)16;
+                            CMD_Array[3] = 0x01;
+                            CMD_Array[4] = 0x10;
+                            CMD_Array[5] = 16;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Campaign_Name = delegate
@@ -1170,9 +1170,9 @@ public static class USB
                             CMD_Array[0] = 0x00;//ReportID - not important
                             CMD_Array[1] = 0x01;//Transfer length
                             CMD_Array[2] = (byte)CMD; //Command code - Get EPPROM
-                            CMD_Array[3] = (byte)0x02;
-                            CMD_Array[4] = (byte)0x0B;
-                            CMD_Array[5] = (byte)0x01;
+                            CMD_Array[3] = 0x02;
+                            CMD_Array[4] = 0x0B;
+                            CMD_Array[5] = 0x01;
                             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                             ThreadStart_Method_Get_EPPROM_Lock = delegate
@@ -1242,9 +1242,9 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x02;
-                                CMD_Array[4] = (byte)0x01;
-                                CMD_Array[5] = (byte)0x01; //Max Len
+                                CMD_Array[3] = 0x02;
+                                CMD_Array[4] = 0x01;
+                                CMD_Array[5] = 0x01; //Max Len
                                 // value must parse as an integer; 0 stores the character '0' and
                                 // any other number stores '1'. Text that is not a number throws
                                 // and disconnects the device.
@@ -1278,8 +1278,8 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x01;
-                                CMD_Array[4] = (byte)0x00;
+                                CMD_Array[3] = 0x01;
+                                CMD_Array[4] = 0x00;
                                 // Here byte 5 is the number of data bytes that follow.
                                 CMD_Array[5] = Convert.ToByte(value.Length); //Max Len
                                 for (int i = 0; i < value.Length; i++)
@@ -1316,8 +1316,8 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x01;
-                                CMD_Array[4] = (byte)0x10;
+                                CMD_Array[3] = 0x01;
+                                CMD_Array[4] = 0x10;
                                 CMD_Array[5] = Convert.ToByte(value.Length); //Max Len
                                 for (int i = 0; i < value.Length; i++)
                                 {
@@ -1348,9 +1348,9 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x02;
-                                CMD_Array[4] = (byte)0x06;
-                                CMD_Array[5] = (byte)0x03; //Max Len
+                                CMD_Array[3] = 0x02;
+                                CMD_Array[4] = 0x06;
+                                CMD_Array[5] = 0x03; //Max Len
                                 // value needs at least three characters. Only the first three are
                                 // sent, each as its character code, and a shorter value throws and
                                 // disconnects the device.
@@ -1382,9 +1382,9 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x02;
-                                CMD_Array[4] = (byte)0x0B;
-                                CMD_Array[5] = (byte)0x01; //Max Len
+                                CMD_Array[3] = 0x02;
+                                CMD_Array[4] = 0x0B;
+                                CMD_Array[5] = 0x01; //Max Len
                                 // Convert.ToBoolean accepts only "True" or "False" (any case), and
                                 // null gives false. Text such as "1" throws and disconnects the
                                 // device.
@@ -1452,9 +1452,9 @@ public static class USB
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
                                 // These are the same bytes 3 to 5 that the matching read case
                                 // sends.
-                                CMD_Array[3] = (byte)0x0b;
-                                CMD_Array[4] = (byte)0;
-                                CMD_Array[5] = (byte)6;
+                                CMD_Array[3] = 0x0b;
+                                CMD_Array[4] = 0;
+                                CMD_Array[5] = 6;
                                 // AddZero pads to two digits, so 9:05:30 goes out as the
                                 // characters "090530". TimeSpan.Days is not sent, so 1.02:00:00
                                 // goes out as "020000".
@@ -1489,9 +1489,9 @@ public static class USB
                                 CMD_Array[0] = 0x00;//ReportID - not important
                                 CMD_Array[1] = 0x01;//Transfer length
                                 CMD_Array[2] = (byte)CMD; //Command code - Set EPPROM
-                                CMD_Array[3] = (byte)0x0b;
-                                CMD_Array[4] = (byte)0x06;
-                                CMD_Array[5] = (byte)6;
+                                CMD_Array[3] = 0x0b;
+                                CMD_Array[4] = 0x06;
+                                CMD_Array[5] = 6;
                                 CMD_Array[6] = Convert.ToByte(AddZero(time.Hours)[0]);
                                 CMD_Array[7] = Convert.ToByte(AddZero(time.Hours)[1]);
                                 CMD_Array[8] = Convert.ToByte(AddZero(time.Minutes)[0]);
@@ -1726,10 +1726,10 @@ public static class USB
                     CMD_Array[1] = 0x01;//Transfer length
                     // This is the same request as the EPPROM_Friendly_Name read: 0x63 with 01, 00
                     // and a length of 11.
-                    CMD_Array[2] = (byte)0x63; //Command code - Get EPPROM
-                    CMD_Array[3] = (byte)0x01;
-                    CMD_Array[4] = (byte)0x0;
-                    CMD_Array[5] = (byte)11; //Max Len
+                    CMD_Array[2] = (byte)USBCommands.Cmd_Get_EPPROM; //Command code - Get EPPROM
+                    CMD_Array[3] = 0x01;
+                    CMD_Array[4] = 0x0;
+                    CMD_Array[5] = 11; //Max Len
                     device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
                     byte[] ReceivedUSBArray = null;
@@ -1737,8 +1737,8 @@ public static class USB
                     {
                         // Blocks the caller until a reply with code 0x63 arrives.
                         do //check for command code
-                            ReceivedUSBArray = Read(device, 0x63);
-                        while (ReceivedUSBArray[2] != 0x63);
+                            ReceivedUSBArray = Read(device, (byte)USBCommands.Cmd_Get_EPPROM);
+                        while (ReceivedUSBArray[2] != (byte)USBCommands.Cmd_Get_EPPROM);
                     }
                     catch { }
 
@@ -1808,18 +1808,18 @@ public static class USB
             byte[] CMD_Array = new byte[6];
             CMD_Array[0] = 0x00;//ReportID - not important
             CMD_Array[1] = 0x01;//Transfer length
-            CMD_Array[2] = (byte)0x63; //Command code - Get EPPROM
-            CMD_Array[3] = (byte)0x01;
-            CMD_Array[4] = (byte)0x0;
-            CMD_Array[5] = (byte)11; //Max Len
+            CMD_Array[2] = (byte)USBCommands.Cmd_Get_EPPROM; //Command code - Get EPPROM
+            CMD_Array[3] = 0x01;
+            CMD_Array[4] = 0x0;
+            CMD_Array[5] = 11; //Max Len
             device.HidStream.Write(CMD_Array, 0, CMD_Array.Length);
 
             byte[] ReceivedUSBArray = null;
             try
             {
               do //check for command code
-                ReceivedUSBArray = Read(device, 0x63);
-              while (ReceivedUSBArray[2] != 0x63);
+                ReceivedUSBArray = Read(device, (byte)USBCommands.Cmd_Get_EPPROM);
+              while (ReceivedUSBArray[2] != (byte)USBCommands.Cmd_Get_EPPROM);
             }
             catch { }
 
