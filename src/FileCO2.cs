@@ -95,7 +95,7 @@ public static class FileCO2
                 if (sizeHead == 0)
                 {
                     BinaryWriter writer = new BinaryWriter(File.Open(path, FileMode.Open));
-                    writer.Seek(System.Convert.ToInt32(ByteSizePosition), SeekOrigin.Begin);  // on se positionne au début du champs spécifiant la taille du header
+                    writer.Seek(ByteSizePosition, SeekOrigin.Begin);  // on se positionne au début du champs spécifiant la taille du header
 
                     // A zero offset is replaced by the current length. Every byte after the
                     // 12-byte header then counts as readings, and the footer goes at the end. res
@@ -141,26 +141,26 @@ public static class FileCO2
             int n = reader.Read(bytes, 0, 3);
             DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0);
 
-            string text = campaign.CampaignName ?? "";
-            string text2 = campaign.Operator ?? "";
-            string text3 = campaign.Place ?? "";
-            string text5 = campaign.Comment ?? "";
+            string campaignName = campaign.CampaignName ?? "";
+            string operatorName = campaign.Operator ?? "";
+            string place = campaign.Place ?? "";
+            string comment = campaign.Comment ?? "";
 
             // Pads to exactly 16 characters, which is 32 bytes in UTF-16: "Test" becomes "Test^"
             // plus 11 'n'. Text of 16 characters or more is cut to the field size by the write
             // count. A '^' inside the text cuts it short when Correction reads it back. A null
             // field is written as empty.
-            if (text.Length < DimensionByteCampaignName / 2)
-                text = text + "^" + new string('n', DimensionByteCampaignName / 2 - (text.Length + 1));
+            if (campaignName.Length < DimensionByteCampaignName / 2)
+                campaignName = campaignName + "^" + new string('n', DimensionByteCampaignName / 2 - (campaignName.Length + 1));
 
-            if (text2.Length < DimensionByteOperator / 2)
-                text2 = text2 + "^" + new string('n', DimensionByteOperator / 2 - (text2.Length + 1));
+            if (operatorName.Length < DimensionByteOperator / 2)
+                operatorName = operatorName + "^" + new string('n', DimensionByteOperator / 2 - (operatorName.Length + 1));
 
-            if (text3.Length < DimensionBytePlace / 2)
-                text3 = text3 + "^" + new string('n', DimensionBytePlace / 2 - (text3.Length + 1));
+            if (place.Length < DimensionBytePlace / 2)
+                place = place + "^" + new string('n', DimensionBytePlace / 2 - (place.Length + 1));
             
-            if (text5.Length < DimensionByteComment / 2)
-                text5 = text5 + "^" + new string('n', DimensionByteComment / 2 - (text5.Length + 1));
+            if (comment.Length < DimensionByteComment / 2)
+                comment = comment + "^" + new string('n', DimensionByteComment / 2 - (comment.Length + 1));
 
 
             if (n != 0)
@@ -176,9 +176,9 @@ public static class FileCO2
 
                     writer.Seek(posStartHead, SeekOrigin.Begin);  // on se positionne en début du header actuel
 
-                    writer.Write(ae.GetBytes(text), 0, DimensionByteCampaignName);
-                    writer.Write(ae.GetBytes(text2), 0, DimensionByteOperator);
-                    writer.Write(ae.GetBytes(text3), 0, DimensionBytePlace);
+                    writer.Write(ae.GetBytes(campaignName), 0, DimensionByteCampaignName);
+                    writer.Write(ae.GetBytes(operatorName), 0, DimensionByteOperator);
+                    writer.Write(ae.GetBytes(place), 0, DimensionBytePlace);
 
                     // Dates are stored as signed 32-bit seconds since 1970. ToInt32 throws
                     // OverflowException outside that range; the catch swallows it and the footer
@@ -191,7 +191,7 @@ public static class FileCO2
                     buffer4 = BitConverter.GetBytes(timeStopDate);
                     writer.Write(buffer4, 0, DimensionByteStopDate);
 
-                    writer.Write(ae.GetBytes(text5), 0, DimensionByteComment);
+                    writer.Write(ae.GetBytes(comment), 0, DimensionByteComment);
 
                     // A bool converts to one byte, 1 or 0. ReadBoolean reads any non-zero byte as
                     // true.
@@ -603,13 +603,13 @@ public static class FileCO2
 
         bytes = new byte[size];
 
-        int n2 = 0;
+        int position = 0;
         foreach (byte[] buffer in dataTot)
         {
             foreach (byte b in buffer)
             {
-                bytes[n2] = b;
-                n2++;
+                bytes[position] = b;
+                position++;
             }
         }
 

@@ -99,10 +99,10 @@ public class IconRemover
         if (removeIcon)
         {
             // Get the current extended window style
-            int value1 = GetWindowLong(hWnd, GWL_EXSTYLE);
+            int exStyle = GetWindowLong(hWnd, GWL_EXSTYLE);
 
             // Set the extended window style to not display a window icon
-            SetWindowLong(hWnd, GWL_EXSTYLE, value1 | WS_EX_DLGMODALFRAME);
+            SetWindowLong(hWnd, GWL_EXSTYLE, exStyle | WS_EX_DLGMODALFRAME);
 
             // Fix incorrectly sized WPF window
             SetWindowPos(hWnd, IntPtr.Zero, 0, 0, 0, 0, SWP_FRAMECHANGED | SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER);

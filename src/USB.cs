@@ -742,13 +742,13 @@ public static class USB
                                         fullLength = fullLength + arr.Length;
                                     }
                                     byte[] fileData = new byte[fullLength];
-                                    int count2 = 0;
+                                    int position = 0;
                                     foreach (byte[] arr in list)
                                     {
                                         for (int i = 0; i < arr.Length; i++)
                                         {
-                                            fileData[count2] = arr[i];
-                                            count2 = count2 + 1;
+                                            fileData[position] = arr[i];
+                                            position = position + 1;
                                         }
                                     }
 

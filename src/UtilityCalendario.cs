@@ -41,13 +41,13 @@ public static class Utility
             float dimensionBehind = (float)newBehindWidth / (float)newBehindHeight;
 
             // Ottengo il rapporto tra le dimensioni dell'immagine in uso
-            int width_2 = image.PixelWidth;
-            int height_2 = image.PixelHeight;
+            int imageWidth = image.PixelWidth;
+            int imageHeight = image.PixelHeight;
 
             // Example with the default 200 × 200: an 800 × 400 image (ratio 2 > 1) gets height 200
             // / 2 = 100. A 300 × 600 image (ratio 0.5) gets width 200 × 0.5 = 100. Convert.ToInt16
             // rounds to nearest, ties to even.
-            float dimensionImage = (float)width_2 / (float)height_2;
+            float dimensionImage = (float)imageWidth / (float)imageHeight;
 
             // Riproporziono l'immagine in base all'immagine behind            
             if (dimensionImage > dimensionBehind)

@@ -93,9 +93,7 @@ namespace RALNERIA.UserControls.Controls
         /// <param name="e">Argomenti evento</param>
        private void ShowCO2(Object sender, RoutedEventArgs e)
         {
-           Series tmp = this.chart.Series[1], tmp1 = this.chart.Series[2];
-
-            tmp.Visibility = tmp1.Visibility = Visibility.Hidden;
+           this.chart.Series[1].Visibility = this.chart.Series[2].Visibility = Visibility.Hidden;
             this.chart.Series[0].Visibility = Visibility.Visible;
             // The zoom is reset so the newly shown series is not viewed through the zoom of the
             // previous one.
@@ -109,9 +107,7 @@ namespace RALNERIA.UserControls.Controls
        /// <param name="e">Argomenti evento</param>
        private void ShowTemperature(Object sender, RoutedEventArgs e)
        {
-           Series tmp = this.chart.Series[0], tmp1 = this.chart.Series[2];
-
-           tmp.Visibility = tmp1.Visibility = Visibility.Hidden;
+           this.chart.Series[0].Visibility = this.chart.Series[2].Visibility = Visibility.Hidden;
            this.chart.Series[1].Visibility = Visibility.Visible;
            this.chart.ResetAllAxes();
        }
@@ -123,9 +119,7 @@ namespace RALNERIA.UserControls.Controls
        /// <param name="e">Argomenti evento</param>
        private void ShowHumidity(Object sender, RoutedEventArgs e)
        {
-           Series tmp = this.chart.Series[0], tmp1 = this.chart.Series[1];
-
-           tmp.Visibility = tmp1.Visibility = Visibility.Hidden;
+           this.chart.Series[0].Visibility = this.chart.Series[1].Visibility = Visibility.Hidden;
            this.chart.Series[2].Visibility = Visibility.Visible;
            this.chart.ResetAllAxes();
        }

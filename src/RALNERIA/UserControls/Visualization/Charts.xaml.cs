@@ -168,8 +168,8 @@ namespace RALNERIA.UserControls.Visualization
         /// </summary>
         private void tcChartsTables_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-            StatInfoCampaign s1 = null;
-            StatInfoCampaign s2 = null;
+            StatInfoCampaign chartsInfo = null;
+            StatInfoCampaign tablesInfo = null;
 
             // Takes the first child whose type is exactly StatInfoCampaign. A subclass would not
             // match.
@@ -179,7 +179,7 @@ namespace RALNERIA.UserControls.Visualization
 
                 if (type == typeof(StatInfoCampaign))
                 {
-                    s1 = child as StatInfoCampaign;
+                    chartsInfo = child as StatInfoCampaign;
                     break;
                 }
             }
@@ -190,27 +190,27 @@ namespace RALNERIA.UserControls.Visualization
 
                 if (type == typeof(StatInfoCampaign))
                 {
-                    s2 = child as StatInfoCampaign;
+                    tablesInfo = child as StatInfoCampaign;
                     break;
                 }
             }
 
             // Without a report path there are no notes to copy.
-            if (s1 == null || s2 == null) return;
+            if (chartsInfo == null || tablesInfo == null) return;
 
             if(tcChartsTables.SelectedIndex == 0)
             {
-                s1.tbCampaignName.Text = s2.tbCampaignName.Text;
-                s1.tbOperator.Text = s2.tbOperator.Text;
-                s1.tbPlace.Text = s2.tbPlace.Text;
-                s1.tbComments.Text = s2.tbComments.Text;
+                chartsInfo.tbCampaignName.Text = tablesInfo.tbCampaignName.Text;
+                chartsInfo.tbOperator.Text = tablesInfo.tbOperator.Text;
+                chartsInfo.tbPlace.Text = tablesInfo.tbPlace.Text;
+                chartsInfo.tbComments.Text = tablesInfo.tbComments.Text;
             }
             else
             {
-                s2.tbCampaignName.Text = s1.tbCampaignName.Text;
-                s2.tbOperator.Text = s1.tbOperator.Text;
-                s2.tbPlace.Text = s1.tbPlace.Text;
-                s2.tbComments.Text = s1.tbComments.Text;
+                tablesInfo.tbCampaignName.Text = chartsInfo.tbCampaignName.Text;
+                tablesInfo.tbOperator.Text = chartsInfo.tbOperator.Text;
+                tablesInfo.tbPlace.Text = chartsInfo.tbPlace.Text;
+                tablesInfo.tbComments.Text = chartsInfo.tbComments.Text;
             }
 		}
 	}
