@@ -454,11 +454,9 @@ namespace RALNERIA
                     // separator follows the current culture. An existing file is overwritten.
                     var csv = new StreamWriter(saveFileDialog.FileName, false);
                     List<Measurement> Measurements = FileCO2.GetMeasurements(activeReportPath);
-                    int index = 1;
                     foreach (Measurement m in Measurements)
                     {
                         csv.WriteLine((m.Date.ToString("yyyy/MM/dd HH:mm:ss")) + ";" + m.CO2 + ";" + m.Temperature + ";" + m.Humidity);
-                        index++;
                     }
                     csv.Close();
 
@@ -501,11 +499,9 @@ namespace RALNERIA
                     txt.WriteLine(FindResource("DataOra").ToString() + ";CO2;" + FindResource("Temperatura").ToString() + ";" + FindResource("HR").ToString());
                     // The unit line follows the same first-measurement rule as the Excel header.
                     txt.WriteLine(FindResource("UnitaMisura").ToString() + ";ppm;°" + ((Measurements.Count > 0) ? Measurements[0].Unit : "C/°F") + ";%");
-                    int index = 1;
                     foreach (Measurement m in Measurements)
                     {
                         txt.WriteLine((m.Date.ToString("yyyy/MM/dd HH:mm:ss")) + ";" + m.CO2 + ";" + m.Temperature + ";" + m.Humidity);
-                        index++;
                     }
                     txt.Close();
 

@@ -665,9 +665,9 @@ namespace RALNERIA.App_Code.service
 
                 // Three ASCII digits become a number. For example, a read starting "065012" gives
                 // 0*100 + 1*10 + 2 = 12.
-                int status = (recByte[3] - (byte)48) * 100;
-                status += (recByte[4] - (byte)48) * 10;
-                status += recByte[5] - (byte)48;
+                int status = (recByte[3] - '0') * 100;
+                status += (recByte[4] - '0') * 10;
+                status += recByte[5] - '0';
 
                 switch (status)
                 {

@@ -357,8 +357,7 @@ namespace RALNERIA.UserControls.Tools
                             // another device is chosen.
                             if (Convert.ToInt32(message) != 0 && Convert.ToInt32(message) != 48)
                             {
-                                bool value;
-                                btSave.IsEnabled = btSynchronize.IsEnabled = value = false;
+                                btSave.IsEnabled = btSynchronize.IsEnabled = false;
                             }
                             USB.SendCommand(device, USB.USBCommands.Cmd_Get_EPPROM, USB.USBEPPROM.EPPROM_MRec_State);
                         }
@@ -366,8 +365,7 @@ namespace RALNERIA.UserControls.Tools
                         {
                             if (Convert.ToInt32(message) != 0 && Convert.ToInt32(message) != 48)
                             {
-                                bool value;
-                                btSave.IsEnabled = btSynchronize.IsEnabled = value = false;
+                                btSave.IsEnabled = btSynchronize.IsEnabled = false;
                             }
                         }
                         else if (epprom == USB.USBEPPROM.EPPROM_ECO_Start)
@@ -508,8 +506,7 @@ namespace RALNERIA.UserControls.Tools
                         // device is chosen.
                         if (Convert.ToInt32(message) != 0)
                         {
-                            bool value;
-                            btSave.IsEnabled = btSynchronize.IsEnabled = value = false;
+                            btSave.IsEnabled = btSynchronize.IsEnabled = false;
                         }
                         BluetoothService.SendCommandGetMRecState(d);
                     }
@@ -519,8 +516,7 @@ namespace RALNERIA.UserControls.Tools
                         message = message.Substring(message.Length - 1);// L'ultimo carattere è lo stato
                         if (Convert.ToInt32(message) != 0)
                         {
-                            bool value;
-                            btSave.IsEnabled = btSynchronize.IsEnabled = value = false;
+                            btSave.IsEnabled = btSynchronize.IsEnabled = false;
                         }
                     }
                 }
