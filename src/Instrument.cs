@@ -7,7 +7,7 @@ using UsbHid;
 public class Instrument
 {
     private string _FriendlyName;
-    private string _Door;
+    private string _Port;
     private string _Address;
     private USB.USBDevice _Device;
 
@@ -17,10 +17,10 @@ public class Instrument
         set { _FriendlyName = value; }
     }
 
-    public string Door
+    public string Port
     {
-        get { return _Door; }
-        set { _Door = value; }
+        get { return _Port; }
+        set { _Port = value; }
     }
 
     public string Address

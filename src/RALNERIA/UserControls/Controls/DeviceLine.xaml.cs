@@ -19,17 +19,17 @@ namespace RALNERIA.UserControls.Controls
         public event FriendlyNameChanged SetFriendlyName;
         public event UsbFriendlyNameChanged UsbSetFriendlyName;
 
-        private string door;
+        private string port;
 
         public string Address { get; set; }
         public Device Device { get; set; }
         public USB.USBDevice UsbDevice { get; set; }
         public ProgressBar Progress { get; set; }
 
-        public string Door
+        public string Port
         {
-            get { return door; }
-            set { door = value; DoorName.Text = value; }
+            get { return port; }
+            set { port = value; PortName.Text = value; }
         }
 
         public string FriendlyName
@@ -48,7 +48,7 @@ namespace RALNERIA.UserControls.Controls
             try
             {
                 if (Progress != null) Progress.Visibility = Visibility.Visible;
-                if (Door == "USB")
+                if (Port == "USB")
                 {
                     USB.Connect(UsbDevice);
                     if (USB.IsConnect(UsbDevice))
@@ -60,12 +60,12 @@ namespace RALNERIA.UserControls.Controls
                         Disconnect.IsChecked = true;
                     if (Progress != null) Progress.Visibility = Visibility.Hidden;
                 }
-                else if (Door == "COM")
+                else if (Port == "COM")
                 {
                     // Solo Connect(Device, porta) assegna una porta a uno strumento senza porta nota
-                    int port;
-                    if (int.TryParse(Microsoft.VisualBasic.Interaction.InputBox(FindResource("NumeroPorta").ToString(), FriendlyName, ""), out port))
-                        BluetoothService.Connect(Device, port);
+                    int portNumber;
+                    if (int.TryParse(Microsoft.VisualBasic.Interaction.InputBox(FindResource("NumeroPorta").ToString(), FriendlyName, ""), out portNumber))
+                        BluetoothService.Connect(Device, portNumber);
                     else
                     {
                         Disconnect.IsChecked = true;
@@ -85,7 +85,7 @@ namespace RALNERIA.UserControls.Controls
         {
             try
             {
-                if (Door == "USB")
+                if (Port == "USB")
                 {
                     USB.Disconnect(UsbDevice);
                     Background = Brushes.Transparent;
@@ -104,7 +104,7 @@ namespace RALNERIA.UserControls.Controls
         {
             if (e.Key != Key.Enter)
                 return;
-            if (Door == "USB")
+            if (Port == "USB")
             {
                 if (UsbSetFriendlyName != null) UsbSetFriendlyName(UsbDevice, AssociatedName.Text);
             }

@@ -73,12 +73,12 @@ namespace RALNERIA.UserControls.Tools
                     bool enable = false;
                     foreach (DeviceLine dl in dls)
                     {
-                        if (dl.Door == "USB" && USB.IsConnect(dl.UsbDevice))
+                        if (dl.Port == "USB" && USB.IsConnect(dl.UsbDevice))
                         {
                             enable = true;
                             break;
                         }
-                        else if (dl.Door != "USB" && App_Code.service.BluetoothService.IsConnect(dl.Device))
+                        else if (dl.Port != "USB" && App_Code.service.BluetoothService.IsConnect(dl.Device))
                         {
                             enable = true;
                             break;
@@ -219,7 +219,7 @@ namespace RALNERIA.UserControls.Tools
                         if (d.BTHDevice.Address.Equals(device.BTHDevice.Address))
                         {
                             l.Address = d.BTHDevice.Address;
-                            l.Door = d.BTHDevice.Port;
+                            l.Port = d.BTHDevice.Port;
                             // The prefix is dropped for display; DeviceLine_SetFriendlyName adds
                             // it back.
                             l.FriendlyName = d.FriendlyName.Replace("CA1510_", "");
@@ -264,10 +264,10 @@ namespace RALNERIA.UserControls.Tools
                 {
                     var l = new DeviceLine();
 
-                    // An empty Address marks a USB line for FixDevicesConnectionWindow. The Door
+                    // An empty Address marks a USB line for FixDevicesConnectionWindow. The Port
                     // "USB" is what Closing, USB_Attached and USB_Detached test.
                     l.Address = "";
-                    l.Door = "USB";
+                    l.Port = "USB";
 
                     // A connected device's name is read with RapidRequest; otherwise
                     // RapidConnection supplies it.
@@ -333,7 +333,7 @@ namespace RALNERIA.UserControls.Tools
                     {
                         if (child.GetType() == typeof(DeviceLine))
                         {
-                            if (((DeviceLine)child).Door == "USB")
+                            if (((DeviceLine)child).Port == "USB")
                             {
                                 ((DeviceLine)child).Connect.IsEnabled = true;
                             }
@@ -356,7 +356,7 @@ namespace RALNERIA.UserControls.Tools
                 {
                     foreach (var child in Devices.Children)
                     {
-                        if (child.GetType() == typeof(DeviceLine) && ((DeviceLine)child).Door == "USB")
+                        if (child.GetType() == typeof(DeviceLine) && ((DeviceLine)child).Port == "USB")
                         {
                             ((DeviceLine)child).Background = Brushes.Transparent;
                             ((DeviceLine)child).Disconnect.IsChecked = true;
