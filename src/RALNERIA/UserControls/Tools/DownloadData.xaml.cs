@@ -403,7 +403,7 @@ namespace RALNERIA.UserControls.Tools
                                 }
 
                                 // convert the list of BinaryFile into byte array
-                                byte[] d1 = new byte[file.Count * 6];
+                                byte[] fileData = new byte[file.Count * 6];
                                 // The blocks are joined in order, six bytes each, so 10 blocks
                                 // give a 60-byte file.
                                 int count = 0;
@@ -411,12 +411,12 @@ namespace RALNERIA.UserControls.Tools
                                 {
                                     for (int j = 0; j < meas.Data.Length; j++)
                                     {
-                                        d1[count] = meas.Data[j];
+                                        fileData[count] = meas.Data[j];
                                         count = count + 1;
                                     }
                                 }
 
-                                this.AddMeasurements(d1);
+                                this.AddMeasurements(fileData);
                               
                             }
                         }

@@ -120,7 +120,6 @@ namespace RALNERIA.UserControls.Tools
 
             // Carico i device collegati
             List<Instrument> instruments = new List<Instrument>();
-            Device _device = null;
             Instrument inst;
 
             //Scorro i device bluetooth
@@ -128,8 +127,6 @@ namespace RALNERIA.UserControls.Tools
             {
                 if (BluetoothService.IsConnect(disp))
                 {
-                    if (_device == null)
-                        _device = disp;
                     inst = new Instrument();
                     inst.FriendlyName = disp.FriendlyName;
                     inst.Address = disp.BTHDevice.Address;
